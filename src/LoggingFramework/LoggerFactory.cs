@@ -114,7 +114,7 @@ namespace Welrano.Net.LoggingFramework
                     bool active = true;
 
                     // create a logger
-                    ILogger loggerComponent = CreateLoggerComponent(loggerName, ref severityLvl, ref active, ref customData, ref dataStore);
+                    ILogger loggerComponent = CreateLoggerComponent(loggerName, ref severityLvl, ref active, ref dataStore, ref customData);
 
                     if(active)
                     {

@@ -40,6 +40,11 @@ namespace Welrano.Net.LoggingFramework
             Logger.Close();
         }
 
+        public static void Log(MethodBase mb, LogMessageSeverity logLevel)
+        {
+            LoggerSink.Log(mb, logLevel, string.Empty, null);
+        }
+
         public static void Log(MethodBase mb, 
             LogMessageSeverity logLevel,
             string message)

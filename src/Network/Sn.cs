@@ -1,7 +1,6 @@
 using System.Reflection.Emit;
 
 using Welrano.Net;
-using Welrano.Net.Security;
 using Welrano.Net.Network;
 using Welrano.Net.Network.Protocols;
 

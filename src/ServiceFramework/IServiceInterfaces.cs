@@ -3,9 +3,7 @@ using System.IO;
 using System.Xml;
 
 using Welrano.Net;
-using Welrano.Net.Utility;
 using Welrano.Net.Network;
-using Welrano.Net.Security;
 using Welrano.Net.ObjectSerialization;
 using Welrano.Net.ServiceFramework;
 using Welrano.Net.Network.Protocols;

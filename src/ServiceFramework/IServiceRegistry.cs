@@ -3,7 +3,6 @@ using System;
 using Welrano.Net;
 using Welrano.Net.Network;
 using Welrano.Net.ServiceFramework;
-using Welrano.Net.Utility;
 
 namespace Welrano.Net.ServiceFramework
 {

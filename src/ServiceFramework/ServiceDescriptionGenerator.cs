@@ -1,7 +1,6 @@
 using System.Runtime.Remoting;
 
 using Welrano.Net;
-using Welrano.Net.Utility;
 using Welrano.Net.Network;
 using Welrano.Net.ServiceFramework;
 

@@ -14,6 +14,14 @@ namespace Welrano.Net.ServiceFramework
 	public class WelranoNetWSDLGenerator : WSDLGenerator
 	{
 		/// <summary>
+		/// Service interfaces are the types marked with ServiceInterfaceAttribute.
+		/// </summary>
+		public WelranoNetWSDLGenerator()
+		{
+			ServiceInterfaceAttributeTypeName = typeof(ServiceInterfaceAttribute).FullName;
+		}
+
+		/// <summary>
 		/// This must run before the other parts, because they append to DocumentElement, which is
 		/// only set once the definitions element is appended here.
 		/// </summary>

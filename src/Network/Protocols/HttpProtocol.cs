@@ -365,9 +365,9 @@ namespace Welrano.Net.Network.Protocols
 							if(countVar != null)
 							{
 								count				= Convert.ToInt64(countVar);
-								
-								count++;
 							}
+
+							count++;
 
 							_co.SetProperty("RequestMessages", count, true);
 
@@ -476,9 +476,9 @@ namespace Welrano.Net.Network.Protocols
 						if(countVar != null)
 						{
 							count				= Convert.ToInt64(countVar);
-							
-							count++;
 						}
+
+						count++;
 
 						_co.SetProperty("ResponseMessages", count, true);
 
@@ -512,9 +512,9 @@ namespace Welrano.Net.Network.Protocols
 					if(countVar != null)
 					{
 						count					= Convert.ToInt64(countVar);
-						
-						count++;
 					}
+
+					count++;
 
 					_co.SetProperty("OneWayMessages", count, true);
 
