@@ -82,9 +82,10 @@ namespace Example
             Program listener = new Program();
             controlCenter.Register(listener);
 
+            // The engine's sink batches changes that come within its notification interval.
+            Thread.Sleep(1100);
             Console.WriteLine("Add(20, 22) = {0}", calculator.Add(20, 22));
             listener._notified.WaitOne(5000, false);
-            Thread.Sleep(1500);
 
             controlCenter.Unregister(listener);
             ((IServiceProxy)controlCenter).Disconnect();
