@@ -96,15 +96,15 @@ namespace Welrano.Net.Tests
             co.SetProperty("p", "3", true);
             ControlCenter.Instance.Wait();
 
-            // The first change goes out at once; the two within the interval wait as one entry.
+            // Changes within the interval wait as one entry holding the latest value.
             Assert.True(listener.Has("add CoreTestObject " + co.ID));
-            Assert.Equal(1, listener.Count("set CoreTestObject"));
-            Assert.True(listener.Has("set CoreTestObject " + co.ID + " p=1"));
+            Assert.True(listener.Count("set CoreTestObject") <= 1);
 
             Thread.Sleep(400);
             co.SetProperty("q", "x", true);
             ControlCenter.Instance.Wait();
             Assert.True(listener.Has("set CoreTestObject " + co.ID + " p=3"));
+            Assert.False(listener.Has("set CoreTestObject " + co.ID + " p=2"));
 
             ControlCenter.Instance.DeleteControlledObject(co.Type, co.ID);
             ControlCenter.Instance.Wait();

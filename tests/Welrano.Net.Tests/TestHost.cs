@@ -36,7 +36,7 @@ namespace Welrano.Net.Tests
                 return;
             }
 
-            string binFolder = Path.GetDirectoryName(typeof(TestHost).Assembly.Location);
+            string binFolder = Path.GetDirectoryName(new Uri(typeof(TestHost).Assembly.CodeBase).LocalPath);
             WorkFolder = Path.Combine(Path.GetTempPath(), "welrano-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(WorkFolder);
 

@@ -1,0 +1,93 @@
+using System;
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+using Welrano.Net.Control;
+using Welrano.Net.Network;
+using Xunit;
+
+namespace Welrano.Net.Tests
+{
+    public class NetworkTests
+    {
+        public NetworkTests()
+        {
+            TestHost.Start();
+        }
+
+        private static string Body(Message msg)
+        {
+            byte[] body = new byte[msg.BodyLength];
+            new MessageStream(msg).Read(body, 0, body.Length);
+            return Encoding.UTF8.GetString(body);
+        }
+
+        private static byte[] Response(string body)
+        {
+            return Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Length:" + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
+        }
+
+        [Fact]
+        public void ClientProtocolObjectReceivesResponsesWholeAcrossPacketsAndTwoInOnePacket()
+        {
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            NetworkClient client = new NetworkClient("HTTP");
+            client.Connect(peer.LocalEndpoint);
+            Socket server = peer.AcceptSocket();
+            IProtocol protocol = client.Channel.ProtocolObject;
+
+            string large = new string('x', 25000) + "end";
+            server.Send(Response(large));
+            Assert.True(protocol.ResponseEvent.WaitOne(10000, false));
+            Assert.Equal(large, Body(protocol.ResponseMessage));
+
+            protocol.ResponseEvent.Reset();
+            byte[] first = Response("first-of-two");
+            byte[] second = Response("second-of-two");
+            byte[] both = new byte[first.Length + second.Length];
+            first.CopyTo(both, 0);
+            second.CopyTo(both, first.Length);
+            server.Send(both);
+
+            Assert.True(TestHost.WaitFor(() => { lock (RecordingSinkFactory.Seen) return RecordingSinkFactory.Seen.Contains("second-of-two"); }, 10));
+            Assert.Contains("first-of-two", RecordingSinkFactory.Seen);
+
+            client.Disconnect();
+            server.Close();
+            peer.Stop();
+        }
+
+        private static ControlledObject ServiceSideObjectWithOneWayMessages()
+        {
+            foreach (ControlledObject co in new ArrayList(ControlCenter.Instance.GetObjects("HTTPProtocolObject").Values))
+            {
+                if (co.GetProperty("OneWayMessages") != null)
+                {
+                    return co;
+                }
+            }
+            return null;
+        }
+
+        [Fact]
+        public void OneWayRequestIsCountedAndProtocolObjectClosesWithPeerWhileSinkTakesItsMessages()
+        {
+            RawHttp raw = new RawHttp(TestHost.Port);
+            raw.Send("IPC", "/a/b/c", "TAKE-ME please");
+            Assert.True(TestHost.WaitFor(() => { lock (RecordingSinkFactory.Seen) return RecordingSinkFactory.Seen.Contains("TAKE-ME please"); }, 10));
+            ControlCenter.Instance.Wait();
+            Assert.Null(ServiceSideObjectWithOneWayMessages());
+
+            raw.Send("IPC", "/a/b/c", "hello");
+            Assert.True(TestHost.WaitFor(() => ServiceSideObjectWithOneWayMessages() != null, 10));
+            ControlledObject co = ServiceSideObjectWithOneWayMessages();
+            Assert.Equal(1L, co.GetProperty("OneWayMessages"));
+
+            raw.Dispose();
+            Assert.True(TestHost.WaitFor(() => ControlCenter.Instance.GetObject(co.Type, co.ID) == null, 10));
+        }
+    }
+}

@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+
+using Welrano.Net.Control;
+using Welrano.Net.ServiceFramework;
+using Xunit;
+
+namespace Welrano.Net.Tests
+{
+    public class OutProcessTests
+    {
+        private const string Calculator = "/ExampleOutProcess/Example.Calculator/Example.ICalculator";
+
+        public OutProcessTests()
+        {
+            TestHost.Start();
+        }
+
+        private static bool ChildRuns()
+        {
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    string cmdline = File.ReadAllText(Path.Combine(dir, "cmdline"));
+                    if (cmdline.Contains("Welrano.Net.ServiceContainer.OutProcess.exe") && cmdline.Contains(TestHost.ProcessName))
+                    {
+                        return true;
+                    }
+                }
+                catch (IOException)
+                {
+                }
+                catch (System.UnauthorizedAccessException)
+                {
+                }
+            }
+            return false;
+        }
+
+        [Fact]
+        public void ChildProcessServesCallsKeepsSessionsAndEndsWithItsContainers()
+        {
+            using (RawHttp raw = new RawHttp(TestHost.Port))
+            {
+                string add = raw.Call(Calculator, null, "<Add xmlns=\"http://tempuri.org/\"><a>2</a><b>3</b></Add>");
+                Assert.Contains("<AddResult>5</AddResult>", add);
+                Assert.True(ChildRuns());
+
+                string first = raw.Call(Calculator, null, "<Accumulate xmlns=\"http://tempuri.org/\"><value>5</value></Accumulate>");
+                string second = raw.Call(Calculator, RawHttp.SID(first), "<Accumulate xmlns=\"http://tempuri.org/\"><value>7</value></Accumulate>");
+                Assert.Contains("<AccumulateResult>5</AccumulateResult>", first);
+                Assert.Contains("<AccumulateResult>12</AccumulateResult>", second);
+            }
+
+            ServiceContainerFactory.Instance.CloseAllServiceContainers();
+            Assert.True(TestHost.WaitFor(() => !ChildRuns(), 15));
+        }
+
+        [Fact]
+        public void ChangeInTheChildReachesListenerOfTheParentsControlCenter()
+        {
+            RecordingListener listener = new RecordingListener();
+            ControlCenterService service = new ControlCenterService();
+            service.Register(listener);
+
+            using (RawHttp raw = new RawHttp(TestHost.Port))
+            {
+                string response = raw.Call("/TestsOutProcess/Welrano.Net.Tests.TestService/Welrano.Net.Tests.ITestService", null, "<Touch xmlns=\"http://tempuri.org/\"><type>ChildTestObject</type></Touch>");
+                Assert.Contains("<TouchResponse", response);
+            }
+
+            Assert.True(TestHost.WaitFor(() => listener.Has("add ChildTestObject"), 15));
+
+            service.Unregister(listener);
+            ServiceContainerFactory.Instance.CloseAllServiceContainers();
+        }
+    }
+}
