@@ -34,6 +34,7 @@ namespace Welrano.Net.ServiceContainer.OutProcess
 
             ServiceContainerFactory.Instance.CloseAllServiceContainers();
             ControlCenter.Stop();
+            NetworkProcessingPools.Close();
             LoggerSink.Stop("Welrano.Net.ServiceContainer.OutProcess stopped");
             LoggerSink.Close();
 

@@ -47,6 +47,7 @@ namespace Welrano.Net.ServiceEngine
             networkService.Stop();
             ServiceContainerFactory.Instance.CloseAllServiceContainers();
             ControlCenter.Stop();
+            NetworkProcessingPools.Close();
             LoggerSink.Stop("Welrano.Net.ServiceEngine stopped");
             LoggerSink.Close();
             Console.WriteLine("Welrano.Net.ServiceEngine stopped.");

@@ -11,5 +11,18 @@ namespace Welrano.Net.Network
         public static readonly ThreadPool IOReadinessThreadPool = new ThreadPool(16, 1);
         public static readonly ThreadPool MessageProcessingThreadPool = new ThreadPool(32, 2);
         #endregion
+
+        #region Public Methods
+        /// <summary>
+        /// Stops the pools' workers, so a process can exit while a readiness wait still blocks.
+        /// </summary>
+        public static void Close()
+        {
+            DataReadThreadPool.Close();
+            DataWriteThreadPool.Close();
+            IOReadinessThreadPool.Close();
+            MessageProcessingThreadPool.Close();
+        }
+        #endregion
     }
 }

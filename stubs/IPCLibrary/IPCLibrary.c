@@ -213,11 +213,17 @@ void WaitForIOReadiness(unsigned int *h, unsigned char *operation, int *bytesTra
         }
         pthread_mutex_unlock(&lock);
 
-        if (count == 0 || poll(fds, count, 100) <= 0) {
-            if (count == 0)
-                usleep(100000);
-            continue;
+        int ready = count > 0 ? poll(fds, count, 100) : usleep(100000);
+        if (ready < 0 && errno == EINTR && count == 0) {
+            /* Interrupted with no handle left (the runtime is stopping this thread): return,
+             * reporting no handle, so the thread can leave the native call. */
+            *h = 0;
+            *operation = 0;
+            *bytesTransferred = 0;
+            return;
         }
+        if (ready <= 0)
+            continue;
 
         for (int i = 0; i < count; i++) {
             if (fds[i].revents == 0)
