@@ -45,6 +45,10 @@ namespace Welrano.Net.ServiceEngine
             stop.WaitOne();
 
             networkService.Stop();
+
+            // The open connections notice the stop within a read pass and close their service
+            // instances; only then are the containers closed.
+            Thread.Sleep(500);
             ServiceContainerFactory.Instance.CloseAllServiceContainers();
             ControlCenter.Stop();
             NetworkProcessingPools.Close();

@@ -55,6 +55,16 @@ namespace Welrano.Net.Tests
             Assert.True(TestHost.WaitFor(() => { lock (RecordingSinkFactory.Seen) return RecordingSinkFactory.Seen.Contains("second-of-two"); }, 10));
             Assert.Contains("first-of-two", RecordingSinkFactory.Seen);
 
+            // A header whose last line break is cut between two packets.
+            protocol.ResponseEvent.Reset();
+            byte[] split = Response("split-body");
+            int cut = split.Length - "split-body".Length - 1;
+            server.Send(split, 0, cut, SocketFlags.None);
+            System.Threading.Thread.Sleep(300);
+            server.Send(split, cut, split.Length - cut, SocketFlags.None);
+            Assert.True(protocol.ResponseEvent.WaitOne(10000, false));
+            Assert.Equal("split-body", Body(protocol.ResponseMessage));
+
             client.Disconnect();
             server.Close();
             peer.Stop();

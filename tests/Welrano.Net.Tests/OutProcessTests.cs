@@ -38,10 +38,21 @@ namespace Welrano.Net.Tests
             return false;
         }
 
+        /// <summary>
+        /// Closes the connection and waits until the engine has closed its side, which closes the
+        /// connection's service instance in its container.
+        /// </summary>
+        private static void CloseConnection(RawHttp raw)
+        {
+            int open = ControlCenter.Instance.GetObjects("HTTPProtocolObject").Count;
+            raw.Dispose();
+            TestHost.WaitFor(() => ControlCenter.Instance.GetObjects("HTTPProtocolObject").Count < open, 10);
+        }
+
         [Fact]
         public void ChildProcessServesCallsKeepsSessionsAndEndsWithItsContainers()
         {
-            using (RawHttp raw = new RawHttp(TestHost.Port))
+            RawHttp raw = new RawHttp(TestHost.Port);
             {
                 string add = raw.Call(Calculator, null, "<Add xmlns=\"http://tempuri.org/\"><a>2</a><b>3</b></Add>");
                 Assert.Contains("<AddResult>5</AddResult>", add);
@@ -52,6 +63,7 @@ namespace Welrano.Net.Tests
                 Assert.Contains("<AccumulateResult>5</AccumulateResult>", first);
                 Assert.Contains("<AccumulateResult>12</AccumulateResult>", second);
             }
+            CloseConnection(raw);
 
             ServiceContainerFactory.Instance.CloseAllServiceContainers();
             Assert.True(TestHost.WaitFor(() => !ChildRuns(), 15));
@@ -64,11 +76,12 @@ namespace Welrano.Net.Tests
             ControlCenterService service = new ControlCenterService();
             service.Register(listener);
 
-            using (RawHttp raw = new RawHttp(TestHost.Port))
+            RawHttp raw = new RawHttp(TestHost.Port);
             {
                 string response = raw.Call("/TestsOutProcess/Welrano.Net.Tests.TestService/Welrano.Net.Tests.ITestService", null, "<Touch xmlns=\"http://tempuri.org/\"><type>ChildTestObject</type></Touch>");
                 Assert.Contains("<TouchResponse", response);
             }
+            CloseConnection(raw);
 
             Assert.True(TestHost.WaitFor(() => listener.Has("add ChildTestObject"), 15));
 

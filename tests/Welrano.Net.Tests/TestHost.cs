@@ -114,7 +114,6 @@ namespace Welrano.Net.Tests
         {
             Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             Socket.Connect(new IPEndPoint(IPAddress.Loopback, port));
-            Socket.ReceiveTimeout = 20000;
         }
 
         public static string Envelope(string sid, string body)
@@ -146,6 +145,7 @@ namespace Welrano.Net.Tests
             byte[] one = new byte[1];
             while (head.Count < 4 || Encoding.ASCII.GetString(head.GetRange(head.Count - 4, 4).ToArray()) != "\r\n\r\n")
             {
+                Assert.True(Socket.Poll(20000000, SelectMode.SelectRead), "no response within 20 s");
                 Assert.Equal(1, Socket.Receive(one));
                 head.Add(one[0]);
             }

@@ -170,7 +170,7 @@ namespace Welrano.Net.Network.Protocols
 
 								if(_msg.State == MessageState.BodyLine)
 								{
-									if(((j + 1) < length) && ((j - 1) > 0))
+									if((j + 1) < length)
 									{
 										int p			= j + 1;
 
