@@ -34,7 +34,6 @@ namespace Welrano.Net.Network
 
         private object _commObject;
         private string _name;
-        private string _protocol;
         private IProtocol _protocolObject;
         private List<IProtocolMessageSink> _sinks = new List<IProtocolMessageSink>();
         private List<NetworkDataReadPacket> _receivedDataReadPacketList = new List<NetworkDataReadPacket>();
@@ -61,7 +60,6 @@ namespace Welrano.Net.Network
             _commChannel = commChannel;
             _commObject = commObject;
             _name = name;
-            _protocol = protocol;
 
             _protocolObject = _protocolFactories[protocol].GetProtocolObject();
             _protocolObject.Channel = this;
