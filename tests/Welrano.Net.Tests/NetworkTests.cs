@@ -56,6 +56,7 @@ namespace Welrano.Net.Tests
             Assert.Contains("first-of-two", RecordingSinkFactory.Seen);
 
             // A header whose last line break is cut between two packets.
+            Assert.True(TestHost.WaitFor(() => Body(protocol.ResponseMessage) == "second-of-two", 10));
             protocol.ResponseEvent.Reset();
             byte[] split = Response("split-body");
             int cut = split.Length - "split-body".Length - 1;

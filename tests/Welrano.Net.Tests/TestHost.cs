@@ -37,7 +37,11 @@ namespace Welrano.Net.Tests
             }
 
             string binFolder = Path.GetDirectoryName(new Uri(typeof(TestHost).Assembly.CodeBase).LocalPath);
-            WorkFolder = Path.Combine(Path.GetTempPath(), "welrano-tests-" + Guid.NewGuid().ToString("N"));
+            WorkFolder = Path.Combine(binFolder, "test-work");
+            if (Directory.Exists(WorkFolder))
+            {
+                Directory.Delete(WorkFolder, true);
+            }
             Directory.CreateDirectory(WorkFolder);
 
             foreach (string file in Directory.GetFiles(binFolder))
