@@ -19,12 +19,27 @@ namespace Welrano.Net.ServiceFramework
   using System.Reflection;
 
   /// <summary>
-  /// Builds a FastInvokeHandler for a method with System.Reflection.Emit, so a call costs no
-  /// reflection. By-ref arguments are written back into the array.
+  /// Builds a FastInvokeHandler for a method with System.Reflection.Emit, once a method, so a
+  /// call costs no reflection. By-ref arguments are written back into the array.
   /// </summary>
   public class FastInvoker
   {
+    private static System.Collections.Hashtable _invokers = System.Collections.Hashtable.Synchronized(new System.Collections.Hashtable());
+
     public static FastInvokeHandler GetMethodInvoker(MethodInfo methodInfo)
+    {
+      FastInvokeHandler invoker = _invokers[methodInfo] as FastInvokeHandler;
+
+      if (invoker == null)
+      {
+        invoker = CreateMethodInvoker(methodInfo);
+        _invokers[methodInfo] = invoker;
+      }
+
+      return invoker;
+    }
+
+    private static FastInvokeHandler CreateMethodInvoker(MethodInfo methodInfo)
     {
       DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, typeof(object), new Type[] { typeof(object), typeof(object[]) }, methodInfo.DeclaringType.Module, true);
       ILGenerator il = dynamicMethod.GetILGenerator();

@@ -16,7 +16,6 @@ namespace Welrano.Net.ServiceFramework
     public class ServiceInstance : IServiceInstance
     {
         #region Private Members
-        private static Hashtable _invokers = Hashtable.Synchronized(new Hashtable());
         private static Hashtable _liveInstances = Hashtable.Synchronized(new Hashtable());
 
         private object _service;
@@ -110,15 +109,7 @@ namespace Welrano.Net.ServiceFramework
                 }
             }
 
-            FastInvokeHandler invoker = _invokers[method] as FastInvokeHandler;
-
-            if (invoker == null)
-            {
-                invoker = FastInvoker.GetMethodInvoker(method);
-                _invokers[method] = invoker;
-            }
-
-            object result = invoker(_service, args);
+            object result = FastInvoker.GetMethodInvoker(method)(_service, args);
 
             if (invcType != ServiceMethodInvocationType.RequestResponse)
             {
