@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 using Welrano.Net.ServiceFramework;
@@ -25,6 +27,32 @@ namespace Welrano.Net.Tests
 
                 Assert.Contains("<AddResponse xmlns=\"http://tempuri.org/\"><AddResult>5</AddResult></AddResponse>", response);
                 Assert.NotEqual("", RawHttp.SID(response));
+            }
+        }
+
+        [Fact]
+        public void RequestsAreAnsweredHoweverTheirBytesArrive()
+        {
+            byte[] add = RawHttp.Request(Calculator, RawHttp.Envelope(null, "<Add xmlns=\"http://tempuri.org/\"><a>40</a><b>2</b></Add>"));
+            // Inside the request line's path, between the two final CRLFs, before the last byte.
+            int[] cuts = { 30, Encoding.ASCII.GetString(add).IndexOf("\r\n\r\n") + 2, add.Length - 1 };
+
+            foreach (int cut in cuts)
+            {
+                using (RawHttp raw = new RawHttp(TestHost.Port))
+                {
+                    raw.Socket.Send(add, 0, cut, SocketFlags.None);
+                    Thread.Sleep(200);
+                    raw.Socket.Send(add, cut, add.Length - cut, SocketFlags.None);
+                    Assert.Contains("<AddResult>42</AddResult>", raw.ReadResponse());
+                }
+            }
+
+            using (RawHttp raw = new RawHttp(TestHost.Port))
+            {
+                raw.Socket.Send(RawHttp.Request(Calculator, "").Concat(add).ToArray());
+                string[] responses = { raw.ReadResponse(), raw.ReadResponse() };
+                Assert.Contains(responses, r => r.Contains("<AddResult>42</AddResult>"));
             }
         }
 

@@ -53,6 +53,7 @@ namespace Welrano.Net.Tests
         public void ChildProcessServesCallsKeepsSessionsAndEndsWithItsContainers()
         {
             RawHttp raw = new RawHttp(TestHost.Port);
+            raw.Headers = "Host: 127.0.0.1:" + TestHost.Port + "\r\n";
             {
                 string add = raw.Call(Calculator, null, "<Add xmlns=\"http://tempuri.org/\"><a>2</a><b>3</b></Add>");
                 Assert.Contains("<AddResult>5</AddResult>", add);

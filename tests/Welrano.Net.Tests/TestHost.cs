@@ -127,11 +127,24 @@ namespace Welrano.Net.Tests
                 "<soap:Body>" + body + "</soap:Body></soap:Envelope>";
         }
 
+        /// <summary>
+        /// Header lines sent with each request, each ending in CRLF.
+        /// </summary>
+        public string Headers = "";
+
         public void Send(string method, string path, string body)
         {
             byte[] b = Encoding.UTF8.GetBytes(body);
-            Socket.Send(Encoding.ASCII.GetBytes(method + " " + path + " HTTP/1.1\r\nContent-Length:" + b.Length + "\r\n\r\n"));
+            Socket.Send(Encoding.ASCII.GetBytes(method + " " + path + " HTTP/1.1\r\n" + Headers + "Content-Length:" + b.Length + "\r\n\r\n"));
             Socket.Send(b);
+        }
+
+        /// <summary>
+        /// The bytes of a POST request.
+        /// </summary>
+        public static byte[] Request(string path, string body)
+        {
+            return Encoding.UTF8.GetBytes("POST " + path + " HTTP/1.1\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
         }
 
         /// <summary>

@@ -75,9 +75,6 @@ namespace Welrano.Net.Network.Protocols
 					LoggerSink.Log(MethodInfo.GetCurrentMethod(), LogMessageSeverity.SystemDebug, "_lastVerifiedPacketIndex [{0}], startIndex [{1}]", _lastVerifiedPacketIndex, startIndex);
 				}
 				
-				StringBuilder sbTokenInfo		= new StringBuilder();
-				bool tokenSeen					= false;
-
 				for(int i = startIndex; i < count; i++)
 				{
 					if(LoggerSink.IsSystemDebugEnabled)
@@ -104,6 +101,9 @@ namespace Welrano.Net.Network.Protocols
 								
 								msgFound = true;
 								
+								// A packet that ends with the body's last byte belongs to the message whole
+								moveAlongNDRP = (_msg.BodyLength > 0);
+
 								if((_msg.BodyLength > 0) && (j >= 0) && ((j + 1) < length))
 								{
 									if(LoggerSink.IsSystemDebugEnabled)
@@ -135,6 +135,11 @@ namespace Welrano.Net.Network.Protocols
 									
 									ndrp.ByteLength				= length - (j + 1);
 								}
+								else if(_msg.BodyLength == 0)
+								{
+									// No body: the packet holds the next message from j on, so it is kept and read again
+									ndrpExtra					= new NetworkDataReadPacket(0, _channel);
+								}
 
 								break;
 							}
@@ -148,13 +153,13 @@ namespace Welrano.Net.Network.Protocols
 							continue;
 						}
 
-						if(((buffer[j] == this.GetTokenChar()) || (buffer[j] == 0x0D)) && (tokenSeen == false))
+						if(((buffer[j] == this.GetTokenChar()) || (buffer[j] == 0x0D)) && (_tokenSeen == false))
 						{
-							tokenSeen			= true;
+							_tokenSeen			= true;
 							
-							this.AddTokenInfo(sbTokenInfo);						
+							this.AddTokenInfo(_sbTokenInfo);						
 
-							sbTokenInfo			= new StringBuilder();
+							_sbTokenInfo		= new StringBuilder();
 
 							_prevByte			= buffer[j];
 
@@ -212,9 +217,9 @@ namespace Welrano.Net.Network.Protocols
 							continue;
 						}
 						
-						tokenSeen			= false;
+						_tokenSeen			= false;
 
-						sbTokenInfo.Append((char)buffer[j]);						
+						_sbTokenInfo.Append((char)buffer[j]);						
 
 						_prevByte			= buffer[j];
 					}
@@ -272,7 +277,7 @@ namespace Welrano.Net.Network.Protocols
 
 						this.InitMessageProcessingState();
 
-						sbTokenInfo.Length	= 0;
+						_sbTokenInfo.Length	= 0;
 
 						continue;
 					}
@@ -635,7 +640,8 @@ namespace Welrano.Net.Network.Protocols
 
 				case MessageState.HeaderLine:
 				{
-					tokenChar = ':';
+					// Only the first ':' of a header line ends the header's name
+					tokenChar = (_processedTokenCount == 0) ? ':' : '\r';
 
 					break;
 				}
@@ -971,6 +977,10 @@ namespace Welrano.Net.Network.Protocols
 		protected volatile int					_bytesRead;
 
 		protected volatile byte					_prevByte							= 0x30;
+
+		protected StringBuilder					_sbTokenInfo						= new StringBuilder();
+
+		protected bool							_tokenSeen;
 
         protected ControlledObject              _co                                 = new ControlledObject("HTTPProtocolObject");
         protected Message                       _msg;
