@@ -55,16 +55,14 @@ namespace Welrano.Net.Tests
             Assert.True(TestHost.WaitFor(() => { lock (RecordingSinkFactory.Seen) return RecordingSinkFactory.Seen.Contains("second-of-two"); }, 10));
             Assert.Contains("first-of-two", RecordingSinkFactory.Seen);
 
-            // A header whose last line break is cut between two packets.
-            Assert.True(TestHost.WaitFor(() => Body(protocol.ResponseMessage) == "second-of-two", 10));
-            protocol.ResponseEvent.Reset();
+            // A header whose last line break is cut between two packets. The two responses above
+            // are handled on pool threads in either order, so the sink tells what was parsed.
             byte[] split = Response("split-body");
             int cut = split.Length - "split-body".Length - 1;
             server.Send(split, 0, cut, SocketFlags.None);
             System.Threading.Thread.Sleep(300);
             server.Send(split, cut, split.Length - cut, SocketFlags.None);
-            Assert.True(protocol.ResponseEvent.WaitOne(10000, false));
-            Assert.Equal("split-body", Body(protocol.ResponseMessage));
+            Assert.True(TestHost.WaitFor(() => { lock (RecordingSinkFactory.Seen) return RecordingSinkFactory.Seen.Contains("split-body"); }, 10));
 
             client.Disconnect();
             server.Close();
