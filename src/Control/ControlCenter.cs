@@ -476,44 +476,12 @@ namespace Welrano.Net.Control
 							DateTime.Now.Ticks;
 						
 						// determine if send noup now or later
-						if (((now - cc.LastUpdateTime)/10000) 
-							>= cc.NotificationInterval)
-						{
-							// Send notify now
-							ArrayList al = 
-								_CCNSinkControlledObjectSet[cc] as ArrayList;
-							if (al != null)
-							{
-								// When a batch is due, only the queued entries are sent. The
-								// current change is not added to the batch, though it may already
-								// appear there as a replaced value.
-								cc.OnControlledObjectSetProperty(
-									al.ToArray(typeof(ControlledObjectSet)) 
-										as ControlledObjectSet[]);
-								al.Clear();
-								_CCNSinkControlledObjectSet.Remove(cc);
-							}
-							else
-							{
-								ControlledObjectSet cos = 
-									new ControlledObjectSet();
-								cos.Type              = type;
-								cos.ID                = id;
-								cos.PropertyName      = name;
-								cos.PropertyValue     = value;
-								// This assumes the property exists on obj. It does if the change
-								// came through SetControlledObjectProperty.
-								cos.LastModifiedTime  = 
-									obj.GetPropertyObject(name).LastModifiedTime;
-								ControlledObjectSet[] cosArr = 
-									new ControlledObjectSet[1];
-								cosArr[0] = cos;
-								cc.OnControlledObjectSetProperty(cosArr);
-							}
-							
-							cc.LastUpdateTime = now;
-						}
-						else
+						bool due = ((now - cc.LastUpdateTime)/10000) 
+							>= cc.NotificationInterval;
+
+						// A change that makes a queued batch due is merged into it
+						// first, so that it goes out with the batch
+						if (!due || _CCNSinkControlledObjectSet[cc] != null)
 						{
 							ControlledObjectSet cos = 
 								new ControlledObjectSet();
@@ -551,6 +519,40 @@ namespace Welrano.Net.Control
 							{
 								al.Add(cos);
 							}
+						}
+
+						if (due)
+						{
+							// Send notify now
+							ArrayList al = 
+								_CCNSinkControlledObjectSet[cc] as ArrayList;
+							if (al != null)
+							{
+								cc.OnControlledObjectSetProperty(
+									al.ToArray(typeof(ControlledObjectSet)) 
+										as ControlledObjectSet[]);
+								al.Clear();
+								_CCNSinkControlledObjectSet.Remove(cc);
+							}
+							else
+							{
+								ControlledObjectSet cos = 
+									new ControlledObjectSet();
+								cos.Type              = type;
+								cos.ID                = id;
+								cos.PropertyName      = name;
+								cos.PropertyValue     = value;
+								// This assumes the property exists on obj. It does if the change
+								// came through SetControlledObjectProperty.
+								cos.LastModifiedTime  = 
+									obj.GetPropertyObject(name).LastModifiedTime;
+								ControlledObjectSet[] cosArr = 
+									new ControlledObjectSet[1];
+								cosArr[0] = cos;
+								cc.OnControlledObjectSetProperty(cosArr);
+							}
+							
+							cc.LastUpdateTime = now;
 						}
 					}
 				}

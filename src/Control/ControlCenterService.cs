@@ -18,7 +18,10 @@ namespace Welrano.Net.Control {
         }
 
         public void Uninitialize() {
-            // Clears only the local list; the listeners stay registered with the mediator.
+            // Takes this instance's own listeners out of the mediator.
+            foreach(IControlCenterServiceNotification ccsn in _ccsn.ToArray()) {
+                ControlCenterServiceMediator.Instance.Unregister(ccsn);
+            }
             _ccsn.Clear();
         }
 

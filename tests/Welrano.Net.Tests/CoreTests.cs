@@ -105,12 +105,25 @@ namespace Welrano.Net.Tests
             ControlCenter.Instance.Wait();
             Assert.True(listener.Has("set CoreTestObject " + co.ID + " p=3"));
             Assert.False(listener.Has("set CoreTestObject " + co.ID + " p=2"));
+            // The change that makes the batch due goes out with it.
+            Assert.True(listener.Has("set CoreTestObject " + co.ID + " q=x"));
 
             ControlCenter.Instance.DeleteControlledObject(co.Type, co.ID);
             ControlCenter.Instance.Wait();
             Assert.True(listener.Has("delete CoreTestObject " + co.ID));
 
-            service.Unregister(listener);
+            // Uninitialising a service takes its own listeners out, and no others.
+            RecordingListener other = new RecordingListener();
+            ControlCenterService otherService = new ControlCenterService();
+            otherService.Register(other);
+            service.Uninitialize();
+            ControlledObject later = new ControlledObject("CoreTestObject");
+            ControlCenter.Instance.AddControlledObject(later);
+            ControlCenter.Instance.Wait();
+            Assert.False(listener.Has("add CoreTestObject " + later.ID));
+            Assert.True(other.Has("add CoreTestObject " + later.ID));
+
+            otherService.Unregister(other);
         }
     }
 }

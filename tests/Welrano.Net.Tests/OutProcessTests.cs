@@ -63,6 +63,9 @@ namespace Welrano.Net.Tests
                 string second = raw.Call(Calculator, RawHttp.SID(first), "<Accumulate xmlns=\"http://tempuri.org/\"><value>7</value></Accumulate>");
                 Assert.Contains("<AccumulateResult>5</AccumulateResult>", first);
                 Assert.Contains("<AccumulateResult>12</AccumulateResult>", second);
+
+                string divide = raw.Call(Calculator, null, "<Divide xmlns=\"http://tempuri.org/\"><a>9</a><b>0</b></Divide>");
+                Assert.Contains("<soap:Fault><faultcode>soap:Server</faultcode><faultstring>Attempted to divide by zero.</faultstring></soap:Fault>", divide);
             }
             CloseConnection(raw);
 

@@ -408,30 +408,7 @@ namespace Welrano.Net.Network.Protocols
 								LoggerSink.Log(MethodInfo.GetCurrentMethod(), LogMessageSeverity.Error, "Exception occurred [Message={0}][Trace={1}]", ex.Message, ex.StackTrace);
 							}
 
-							StringBuilder sb		= new StringBuilder(255);
-							
-							sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">");
-							
-							if(_sid != null && _sid.Length > 0)
-							{							
-								sb.Append("<soap:Header><SIDHeader xmlns=\"http://tempuri.org/\"><sid>");
-								sb.Append(_sid);
-								sb.Append("</sid></SIDHeader></soap:Header>");
-							}
-
-						   
-							sb.Append("<soap:Body>");
-							
-							sb.Append(ServiceException.GetServiceException(ex, "Server", "soap").GetFaultXml());
-
-							sb.Append("</soap:Body></soap:Envelope>");
-
-
-							MemoryStream xmlStream		= new MemoryStream(ASCIIEncoding.UTF8.GetBytes(sb.ToString()));
-							
-							sb.Length					= 0;
-					
-							this.OnResponse(xmlStream, _sid);
+							this.SendFault(ex);
 						}
 					}
 					else
@@ -856,6 +833,38 @@ namespace Welrano.Net.Network.Protocols
 				_msgList.Clear();
 			}
 			
+		}
+
+		/// <summary>
+		/// Answers a request that failed with ex by a SOAP fault, carrying the SIDHeader of the
+		/// service instance that ran.
+		/// </summary>
+		protected void SendFault(Exception ex)
+		{
+			StringBuilder sb		= new StringBuilder(255);
+			
+			sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">");
+			
+			if(_sid != null && _sid.Length > 0)
+			{							
+				sb.Append("<soap:Header><SIDHeader xmlns=\"http://tempuri.org/\"><sid>");
+				sb.Append(_sid);
+				sb.Append("</sid></SIDHeader></soap:Header>");
+			}
+
+		   
+			sb.Append("<soap:Body>");
+			
+			sb.Append(ServiceException.GetServiceException(ex, "Server", "soap").GetFaultXml());
+
+			sb.Append("</soap:Body></soap:Envelope>");
+
+
+			MemoryStream xmlStream		= new MemoryStream(ASCIIEncoding.UTF8.GetBytes(sb.ToString()));
+			
+			sb.Length					= 0;
+	
+			this.OnResponse(xmlStream, _sid);
 		}
 		#endregion
 

@@ -106,6 +106,8 @@ namespace Welrano.Net.Network.Protocols
                                     e.Message,
                                     e.StackTrace);
                             }
+
+                            this.SendFault(e);
                         }
                     }
                     else
