@@ -69,8 +69,9 @@ namespace Welrano.Net.Control
             List<IControlCenterNotificationSink> ccnSinkList = new List<IControlCenterNotificationSink>();
             // The section is read again on every call, replacing the cached node.
             _welranoNetCCConfigXml = ConfigurationManager.GetSection("welrano.net.controlCenter") as XmlNode;
-            // Only notificationSink elements directly under the section are considered.
-            XmlNodeList ccnSinkXmlNl = _welranoNetCCConfigXml.SelectNodes("notificationSink");
+            // Only notificationSink elements directly under the section are considered, and
+            // without the section there are none.
+            XmlNodeList ccnSinkXmlNl = (_welranoNetCCConfigXml != null) ? _welranoNetCCConfigXml.SelectNodes("notificationSink") : null;
             if (ccnSinkXmlNl != null && ccnSinkXmlNl.Count > 0)
             {
                 foreach (XmlNode ccnSinkXml in ccnSinkXmlNl)

@@ -42,6 +42,12 @@ namespace Welrano.Net.LoggingFramework
         {
             _welranoNetConfigXml = ConfigurationManager.GetSection("welrano.net.logger") as XmlNode;
 
+            // without the logger section there are no loggers and the global level stays info
+            if (_welranoNetConfigXml == null)
+            {
+                return;
+            }
+
             // get the global level
             XmlNode logLevel = _welranoNetConfigXml.SelectSingleNode("logLevel");
             if ((logLevel != null) && logLevel.InnerText != null && logLevel.InnerText.Length > 0)
@@ -200,7 +206,13 @@ namespace Welrano.Net.LoggingFramework
             {
                 string xpath = "logger[@name='" + loggerName + "']";
 
-                XmlNode loggerFactoryNode = _welranoNetConfigXml.SelectSingleNode(xpath);
+                XmlNode loggerFactoryNode = (_welranoNetConfigXml != null) ? _welranoNetConfigXml.SelectSingleNode(xpath) : null;
+
+                // a name that is not configured gives no logger
+                if (loggerFactoryNode == null)
+                {
+                    return null;
+                }
 
                 XmlAttribute activeLogger = loggerFactoryNode.Attributes["active"];
                 if (activeLogger != null && activeLogger.Value.ToLower().Equals("false"))

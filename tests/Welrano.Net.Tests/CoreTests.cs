@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -79,6 +80,30 @@ namespace Welrano.Net.Tests
             Assert.Contains("[Error]", text);
             Assert.Contains("CoreTests.FileLoggerFromConfigWritesErrorsAndLeavesOutTrace] an error 42", text);
             Assert.DoesNotContain("a trace line", text);
+        }
+
+        private static void StartWithoutLoggerAndControlCenterSections()
+        {
+            ControlCenter.Start();
+            LoggerSink.Start("started without the sections");
+            AppDomain.CurrentDomain.SetData("loggers", LoggerFactory.GetActiveLoggers().Length);
+            ControlCenter.Stop();
+        }
+
+        [Fact]
+        public void ControlCenterAndLoggingStartWithNoSinksAndNoLoggersWhenTheirSectionsAreMissing()
+        {
+            string config = Path.Combine(TestHost.WorkFolder, "NoSections.config");
+            File.WriteAllText(config, "<configuration/>");
+            AppDomainSetup setup = new AppDomainSetup();
+            setup.ApplicationBase = TestHost.WorkFolder;
+            setup.ConfigurationFile = config;
+            AppDomain domain = AppDomain.CreateDomain("NoSections", null, setup);
+
+            domain.DoCallBack(StartWithoutLoggerAndControlCenterSections);
+
+            Assert.Equal(0, domain.GetData("loggers"));
+            AppDomain.Unload(domain);
         }
 
         [Fact]
