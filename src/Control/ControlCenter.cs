@@ -503,11 +503,10 @@ namespace Welrano.Net.Control
 							bool replaced = false;
 							foreach(ControlledObjectSet aCos in al)
 							{
-								// Type and id compare exactly while the property name ignores
-								// case, so "Timeout" and "timeout" merge into one entry. The older
-								// LastModifiedTime is kept.
+								// Type, id and property name compare exactly, as the object keeps
+								// "Timeout" and "timeout" apart. The older LastModifiedTime is kept.
 								if (aCos.Type == type && aCos.ID == id &&
-									string.Compare(aCos.PropertyName, name, true) == 0)
+									string.Compare(aCos.PropertyName, name, false) == 0)
 								{
 									aCos.PropertyValue = value;
 									replaced = true;

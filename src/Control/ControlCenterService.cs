@@ -30,8 +30,10 @@ namespace Welrano.Net.Control {
             // its own.
             if(_ccsn.Contains(ccsn) == false) {
                 _ccsn.Add(ccsn);
-                ControlCenterServiceMediator.Instance.Register(ccsn);
             }
+            // The mediator skips a listener it already holds, and takes back one that another
+            // instance's UnregisterAll dropped.
+            ControlCenterServiceMediator.Instance.Register(ccsn);
         }
 
         public void Unregister(IControlCenterServiceNotification ccsn) {
