@@ -73,9 +73,16 @@ unsigned int CreateIPC(const char *name, int size, int creator, int initTimeoutM
         int listener = socket(AF_UNIX, SOCK_STREAM, 0);
         struct pollfd pfd;
         if (listener >= 0 && bind(listener, (struct sockaddr *)&addr, len) == 0 && listen(listener, 1) == 0) {
+            int ready;
+            long long left;
             pfd.fd = listener;
             pfd.events = POLLIN;
-            if (poll(&pfd, 1, initTimeoutMS) == 1)
+            /* a signal (the runtime's own, say) cuts the wait short: wait out the rest */
+            do {
+                left = deadline - now_ms();
+                ready = poll(&pfd, 1, left > 0 ? (int)left : 0);
+            } while (ready < 0 && errno == EINTR);
+            if (ready == 1)
                 fd = accept(listener, NULL, NULL);
         }
         if (listener >= 0)
