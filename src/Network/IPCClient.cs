@@ -73,7 +73,7 @@ namespace Welrano.Net.Network
 		/// List of ICommunicationChannelCallback for response messages.
 		/// </summary>
 		private System.Collections.ArrayList _responseMsgHandleCallback = 
-			new System.Collections.ArrayList();
+			System.Collections.ArrayList.Synchronized(new System.Collections.ArrayList());
 
 		/// <summary>
 		/// CreateIPC. Create IPC mechanism.
@@ -253,6 +253,8 @@ namespace Welrano.Net.Network
 			 // 10000 ms.
 			 _client = CreateIPC(name.ToString(), 10240, false, 
 				10000, ref error);
+			if(error)
+				throw new Exception(string.Format("Failed to connect to IPC: {0}", name));
 			_endPoint = name;
 			// The channel is built from _client, so CreateIPC must run first.
 			_channel = new DataChannel(this, _client, name.ToString(), _protocol);
@@ -540,6 +542,7 @@ namespace Welrano.Net.Network
 			// it.
 			DeleteIPC(_client);
 			_client = 0;
+			_connected = false;
 				
 			// Notify all ICommunicationStatus of closure.
 			NotifyStatusChange(this, CommunicationChannelEvent.Closed, commObject);
@@ -781,12 +784,12 @@ namespace Welrano.Net.Network
 		/// </param>
 		public void NotifyHandleMessage( Message msg, MessageFormatType msgFmtType)
 		{
-			// The count is read once. Callbacks removed while the loop runs can push the index
-			// past the end of the list.
-			int count = _responseMsgHandleCallback.Count;
-			for(int i=0; i < count; i++)
+			// The callbacks are copied first, so callbacks added or removed while the loop runs
+			// do not move it.
+			object[] callbacks = _responseMsgHandleCallback.ToArray();
+			for(int i=0; i < callbacks.Length; i++)
 			{
-				ICommunicationChannelCallback callback = _responseMsgHandleCallback[i] as ICommunicationChannelCallback;
+				ICommunicationChannelCallback callback = callbacks[i] as ICommunicationChannelCallback;
 				// A callback that returns false stops delivery, so later callbacks never see the
 				// message. A null registered callback throws here.
 				if(!callback.HandleMessage(msg, msgFmtType))

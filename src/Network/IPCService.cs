@@ -22,7 +22,7 @@ namespace Welrano.Net.Network
 		
 		private Hashtable      _commStatusHandler = new Hashtable();
 		
-		private ArrayList      _responseMsgHandleCallback = new ArrayList();
+		private ArrayList      _responseMsgHandleCallback = ArrayList.Synchronized(new ArrayList());
 
 		private string         _protocol;
 
@@ -138,9 +138,13 @@ namespace Welrano.Net.Network
 		{
 			bool error = false;
 			// This creates the shared memory as its creator, with a 10*1024 = 10240 byte size and
-			// a 10000 ms initial timeout. The error flag is not checked, so a failed create still
-			// goes on to build the channel.
+			// a 10000 ms initial timeout.
 			_client    = CreateIPC(name.ToString(), 10*1024, true, 10000, ref error);
+			if (error)
+			{
+				throw new Exception(string.Format("Failed to create IPC: {0}", name));
+			}
+			_stoppedEvent.Reset();
 			
 			_endPoint = name;
 			
@@ -159,8 +163,9 @@ namespace Welrano.Net.Network
 
 		public void Stop()
 		{
-			// Close ignores its argument for the handle and always releases _client.
-			Close(_client);
+			// Close ignores its argument for the handle and always releases _client. Null stands
+			// for the service itself, the key of handlers added with a null sub-object.
+			Close(null);
 		}
 		
 		public bool Connected
@@ -332,6 +337,7 @@ namespace Welrano.Net.Network
 			
 			DeleteIPC(_client);
 			_client    = 0;
+			_connected = false;
 			
 			// Notify Closed to handlers
 
@@ -350,8 +356,8 @@ namespace Welrano.Net.Network
 			bool stopEventProcessed = false;
 
 			
-			// The event is manual-reset and never reset, so after one Close every later wait
-			// returns true at once.
+			// The event is manual-reset, and Start resets it, so a wait after a Close returns
+			// true at once until the service starts again.
 			stopEventProcessed = _stoppedEvent.WaitOne(milliSeconds, false);
 
 			return stopEventProcessed;
@@ -540,16 +546,16 @@ namespace Welrano.Net.Network
 		}
 
 		/// <summary>
-		/// Callbacks run in registration order, and a callback returning false stops the chain. The
-		/// list is not locked.
+		/// Callbacks run in registration order, and a callback returning false stops the chain. They
+		/// are copied first, so callbacks added or removed meanwhile do not move the loop.
 		/// </summary>
 		public void NotifyHandleMessage(Message msg, MessageFormatType msgFmtType)
 		{
-			int count = _responseMsgHandleCallback.Count;
-			for (int i = 0; i < count; i++)
+			object[] callbacks = _responseMsgHandleCallback.ToArray();
+			for (int i = 0; i < callbacks.Length; i++)
 			{
 				ICommunicationChannelCallback cb = 
-					_responseMsgHandleCallback[i] as ICommunicationChannelCallback;
+					callbacks[i] as ICommunicationChannelCallback;
 				if (!cb.HandleMessage(msg, msgFmtType))
 				{
 					break;

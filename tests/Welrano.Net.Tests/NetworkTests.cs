@@ -3,6 +3,7 @@ using System.Collections;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 using Welrano.Net.Control;
 using Welrano.Net.Network;
@@ -67,6 +68,67 @@ namespace Welrano.Net.Tests
             client.Disconnect();
             server.Close();
             peer.Stop();
+        }
+
+        private class ClosedCounter : ICommunicationStatus
+        {
+            public int Closed;
+
+            public void StatusChanged(ICommunicationChannel src, CommunicationChannelEvent e)
+            {
+                Closed++;
+            }
+        }
+
+        private static IPCClient ConnectToStartingService(IPCService service, string name)
+        {
+            Thread start = new Thread(() => service.Start(name));
+            start.Start();
+            IPCClient client = new IPCClient("IPCHTTP");
+            client.Connect(name);
+            start.Join();
+            return client;
+        }
+
+        [Fact]
+        public void IPCServiceStopsAndStartsAgainWhileBothEndsReportWhetherTheyAreConnected()
+        {
+            string name = "ipctest" + System.Diagnostics.Process.GetCurrentProcess().Id;
+            IPCService service = new IPCService("IPCHTTP");
+            IPCClient client = ConnectToStartingService(service, name);
+            ClosedCounter counter = new ClosedCounter();
+            service.AddStatusHandler("counter", counter, null);
+            Assert.True(service.Connected);
+            Assert.True(client.Connected);
+
+            service.Stop();
+            Assert.Equal(1, counter.Closed);
+            Assert.False(service.Connected);
+            Assert.True(service.WaitOnStop(0));
+            Assert.True(TestHost.WaitFor(() => !client.Connected, 10));
+
+            // Started again, the service runs until its new peer leaves.
+            IPCClient second = ConnectToStartingService(service, name + "again");
+            Assert.False(service.WaitOnStop(0));
+            second.Disconnect();
+            Assert.True(service.WaitOnStop(10000));
+        }
+
+        [Fact]
+        public void IPCEndsWithoutAPeerFailInsteadOfReportingConnected()
+        {
+            string name = "ipclonely" + System.Diagnostics.Process.GetCurrentProcess().Id;
+            IPCService service = new IPCService("IPCHTTP");
+            Exception startFailure = null;
+            Thread start = new Thread(() => { try { service.Start(name); } catch (Exception e) { startFailure = e; } });
+            start.Start();
+            IPCClient client = new IPCClient("IPCHTTP");
+
+            Assert.ThrowsAny<Exception>(() => client.Connect(name + "-nobody"));
+            start.Join();
+            Assert.NotNull(startFailure);
+            Assert.False(service.Connected);
+            Assert.False(client.Connected);
         }
 
         private static ControlledObject ServiceSideObjectWithOneWayMessages()
