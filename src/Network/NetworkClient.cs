@@ -17,7 +17,7 @@ namespace Welrano.Net.Network
     {
         private Hashtable _commStatusHandler = new Hashtable();
 
-        private ArrayList _responseMsgHandleCallback = new ArrayList();
+        private ArrayList _responseMsgHandleCallback = ArrayList.Synchronized(new ArrayList());
 
         private object _endPoint;
         private int _timeoutSec = -1;
@@ -73,8 +73,16 @@ namespace Welrano.Net.Network
             // Create a TCP/IP  socket.
             Socket mySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            // Connect to the remote endpoint.
-            mySocket.Connect(ipep);
+            // Connect to the remote endpoint; a socket that fails to connect is closed.
+            try
+            {
+                mySocket.Connect(ipep);
+            }
+            catch (SocketException)
+            {
+                mySocket.Close();
+                throw;
+            }
 
             // Switched to non-blocking only after Connect, so the connect itself blocks.
             mySocket.Blocking = false;
@@ -91,7 +99,10 @@ namespace Welrano.Net.Network
         public void Disconnect()
         {
             _connected = false;
-            _channel.Disconnect();
+            // After Close the channel is gone, and there is nothing left to disconnect.
+            DataChannel channel = _channel;
+            if (channel != null)
+                channel.Disconnect();
         }
 
         public bool Connected
@@ -178,9 +189,13 @@ namespace Welrano.Net.Network
                     else
                         errorCode = CommunicationChannelErrorCode.Error;
 
-                    // This check overrides the Error set just above, because bytesRead stays 0 and
-                    // se stays Success.
+                    // This check keeps the Error set just above, because bytesRead stays 0 and
+                    // se stays Success. A socket error of the Receive itself is reported as such.
                     if (bytesRead == 0 && se == SocketError.Success)
+                        errorCode = CommunicationChannelErrorCode.Error;
+                    else if (se == SocketError.WouldBlock)
+                        errorCode = CommunicationChannelErrorCode.WouldBlock;
+                    else if (se != SocketError.Success)
                         errorCode = CommunicationChannelErrorCode.Error;
                     else
                         errorCode = CommunicationChannelErrorCode.Success;
@@ -217,6 +232,10 @@ namespace Welrano.Net.Network
                         errorCode = CommunicationChannelErrorCode.Error;
 
                     if (bytesWritten == 0 && se == SocketError.Success)
+                        errorCode = CommunicationChannelErrorCode.Error;
+                    else if (se == SocketError.WouldBlock)
+                        errorCode = CommunicationChannelErrorCode.WouldBlock;
+                    else if (se != SocketError.Success)
                         errorCode = CommunicationChannelErrorCode.Error;
                     else
                         errorCode = CommunicationChannelErrorCode.Success;
@@ -259,11 +278,18 @@ namespace Welrano.Net.Network
 
             Console.WriteLine("Closing Client Side Socket Connection: {0}", sk.LocalEndPoint.ToString());
 
-            sk.Shutdown(SocketShutdown.Both);
-            sk.Close();
+            // The socket is closed even when the peer has already reset it and Shutdown throws.
+            try
+            {
+                sk.Shutdown(SocketShutdown.Both);
+            }
+            finally
+            {
+                sk.Close();
+            }
 
             sk = null;
-            // After Close, Channel returns null, and a further Disconnect call would throw.
+            // After Close, Channel returns null, and a further Disconnect call does nothing.
             _channel = null;
         }
 
@@ -422,11 +448,12 @@ namespace Welrano.Net.Network
 
         public void NotifyHandleMessage(Message msg, MessageFormatType msgFmtType)
         {
-            int count = _responseMsgHandleCallback.Count;
+            // A copy, so callbacks added or removed meanwhile do not move the loop.
+            object[] callbacks = _responseMsgHandleCallback.ToArray();
 
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < callbacks.Length; i++)
             {
-                ICommunicationChannelCallback commChannelReq = _responseMsgHandleCallback[i] as ICommunicationChannelCallback;
+                ICommunicationChannelCallback commChannelReq = callbacks[i] as ICommunicationChannelCallback;
 
 
                 if (!commChannelReq.HandleMessage(msg, msgFmtType))

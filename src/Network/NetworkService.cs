@@ -19,7 +19,7 @@ namespace Welrano.Net.Network
     {
         private Hashtable _commStatusHandler = new Hashtable();
 
-        private ArrayList _responseMsgHandleCallback = new ArrayList();
+        private ArrayList _responseMsgHandleCallback = ArrayList.Synchronized(new ArrayList());
 
         private ManualResetEvent _stoppedEvent = new ManualResetEvent(false);
 
@@ -59,9 +59,18 @@ namespace Welrano.Net.Network
 
             _listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            _listener.Bind(localEndPoint);
-            // Backlog of 100 pending connections.
-            _listener.Listen(100);
+            // A listener that fails to bind or listen is closed.
+            try
+            {
+                _listener.Bind(localEndPoint);
+                // Backlog of 100 pending connections.
+                _listener.Listen(100);
+            }
+            catch (SocketException)
+            {
+                _listener.Close();
+                throw;
+            }
 
             _endPoint = endPoint;
 
@@ -76,6 +85,8 @@ namespace Welrano.Net.Network
             // AcceptClient stop accepting.
             _listener.Close();
             _listener = null;
+            // The response callbacks belong to the whole service, so they go when it stops.
+            _responseMsgHandleCallback.Clear();
             _stoppedEvent.Set();
         }
 
@@ -164,8 +175,12 @@ namespace Welrano.Net.Network
 
                 bytesRead = sendHalf.Receive(buffer, startIndex, bytesToRead, SocketFlags.None, out se);
                 // Zero bytes with Success means the peer closed the connection, so it is reported
-                // as Error.
+                // as Error. A socket error of the Receive itself is reported as such.
                 if (bytesRead == 0 && se == SocketError.Success)
+                    errorCode = CommunicationChannelErrorCode.Error;
+                else if (se == SocketError.WouldBlock)
+                    errorCode = CommunicationChannelErrorCode.WouldBlock;
+                else if (se != SocketError.Success)
                     errorCode = CommunicationChannelErrorCode.Error;
                 else
                     errorCode = CommunicationChannelErrorCode.Success;
@@ -197,6 +212,10 @@ namespace Welrano.Net.Network
 
                 // Zero bytes sent with no socket error is treated as a failed write.
                 if (bytesWritten == 0 && se == SocketError.Success)
+                    errorCode = CommunicationChannelErrorCode.Error;
+                else if (se == SocketError.WouldBlock)
+                    errorCode = CommunicationChannelErrorCode.WouldBlock;
+                else if (se != SocketError.Success)
                     errorCode = CommunicationChannelErrorCode.Error;
                 else
                     errorCode = CommunicationChannelErrorCode.Success;
@@ -234,12 +253,16 @@ namespace Welrano.Net.Network
             NotifyStatusChange(this, CommunicationChannelEvent.Closed, commObject);
             ClearStatusHandlers(commObject);
 
-            // Clears the response callbacks for the whole service, not just this connection.
-            _responseMsgHandleCallback.Clear();
-
             // Status handlers are notified before shutdown, so they still see an open socket.
-            sk.Shutdown(SocketShutdown.Both);
-            sk.Close();
+            // The socket is closed even when the peer has already reset it and Shutdown throws.
+            try
+            {
+                sk.Shutdown(SocketShutdown.Both);
+            }
+            finally
+            {
+                sk.Close();
+            }
 
             Console.WriteLine("Closed [{0}] connections", Interlocked.Increment(ref _closedConnections));
         }
@@ -462,13 +485,13 @@ namespace Welrano.Net.Network
         public void NotifyHandleMessage(Message msg, MessageFormatType msgFmtType)
         {
             // Callbacks run in the order they were added, and the first one that returns false
-            // stops the chain. The count is read once, so a list shortened during the loop can go
-            // out of range.
-            int count = _responseMsgHandleCallback.Count;
+            // stops the chain. They are copied first, so callbacks added or removed meanwhile do
+            // not move the loop.
+            object[] callbacks = _responseMsgHandleCallback.ToArray();
 
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < callbacks.Length; i++)
             {
-                ICommunicationChannelCallback commChannelReq = _responseMsgHandleCallback[i] as ICommunicationChannelCallback;
+                ICommunicationChannelCallback commChannelReq = callbacks[i] as ICommunicationChannelCallback;
 
 
                 if (!commChannelReq.HandleMessage(msg, msgFmtType))

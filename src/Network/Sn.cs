@@ -20,8 +20,8 @@ namespace Welrano.Net.Network.Protocols
 {
   enum CharCodes : byte
   {
-    CR = (byte)'\n',
-    LF = (byte)'\r'
+    CR = (byte)'\r',
+    LF = (byte)'\n'
   }
 
   /// <summary>

@@ -70,6 +70,82 @@ namespace Welrano.Net.Tests
             peer.Stop();
         }
 
+        [Fact]
+        public void SocketChannelsReportWouldBlockAndResetAndAClientClosedByItsPeerDisconnectsQuietly()
+        {
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            NetworkClient client = new NetworkClient("HTTP");
+            client.Connect(peer.LocalEndpoint);
+            Socket server = peer.AcceptSocket();
+            byte[] buffer = new byte[1000];
+
+            foreach (ICommunicationChannel channel in new ICommunicationChannel[] { client, new NetworkService("HTTP") })
+            {
+                Socket mine = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                mine.Connect(peer.LocalEndpoint);
+                Socket other = peer.AcceptSocket();
+                mine.Blocking = false;
+                int count = 0;
+                CommunicationChannelErrorCode code = CommunicationChannelErrorCode.Success;
+
+                channel.ReadData(mine, buffer, 0, buffer.Length, 0, 0, ref count, ref code);
+                Assert.Equal(CommunicationChannelErrorCode.WouldBlock, code);
+
+                other.LingerState = new LingerOption(true, 0);
+                other.Close();
+                Thread.Sleep(100);
+                channel.WriteData(mine, buffer, 0, buffer.Length, 0, 0, ref count, ref code);
+                Assert.Equal(CommunicationChannelErrorCode.Error, code);
+                mine.Close();
+            }
+
+            server.Close();
+            Assert.True(TestHost.WaitFor(() => !client.Connected, 10));
+            client.Disconnect();
+            peer.Stop();
+        }
+
+        private class CountingCallback : ICommunicationChannelCallback
+        {
+            public ICommunicationChannel Channel;
+            public bool Leaves;
+            public int Calls;
+
+            public bool HandleMessage(Message msg, MessageFormatType msgFmtType)
+            {
+                Calls++;
+                if (Leaves)
+                {
+                    Channel.RemoveCommunicationChannelCallback(this, msgFmtType);
+                }
+                return true;
+            }
+        }
+
+        [Fact]
+        public void ServiceKeepsItsCallbacksWhenOneConnectionClosesAndOneCallbackMayLeaveWhileCalled()
+        {
+            NetworkService service = new NetworkService("HTTP");
+            CountingCallback leaving = new CountingCallback { Channel = service, Leaves = true };
+            CountingCallback staying = new CountingCallback { Channel = service };
+            service.AddCommunicationChannelCallback(leaving, MessageFormatType.Response);
+            service.AddCommunicationChannelCallback(staying, MessageFormatType.Response);
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            Socket remote = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            remote.Connect(peer.LocalEndpoint);
+
+            service.Close(peer.AcceptSocket());
+            service.NotifyHandleMessage(null, MessageFormatType.Response);
+            service.NotifyHandleMessage(null, MessageFormatType.Response);
+
+            Assert.Equal(1, leaving.Calls);
+            Assert.Equal(2, staying.Calls);
+            remote.Close();
+            peer.Stop();
+        }
+
         private class ClosedCounter : ICommunicationStatus
         {
             public int Closed;

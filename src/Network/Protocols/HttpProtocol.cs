@@ -925,12 +925,14 @@ namespace Welrano.Net.Network.Protocols
         public void OnRequest(Message msg)
         {
             System.IO.Stream bodyStream = new MessageStream(msg);
+            // The parser keeps each byte as one char, so each char goes back as its one byte.
+            Encoding latin1 = Encoding.GetEncoding(28591);
 
             System.IO.MemoryStream headersStream = new System.IO.MemoryStream(msg.BodyLength + 100);
             List<StringBuilder> startLineToks = msg.TokenDataMap[MessageState.RequestResponseLine];
             for (int i = 0; i < startLineToks.Count; i++) {
                 string tok = startLineToks[i].ToString();
-                headersStream.Write(Encoding.UTF8.GetBytes(tok), 0, tok.Length);
+                headersStream.Write(latin1.GetBytes(tok), 0, tok.Length);
                 if ((i + 1) < startLineToks.Count) {
                     headersStream.WriteByte((byte)' ');
                 }
@@ -941,10 +943,10 @@ namespace Welrano.Net.Network.Protocols
             List<StringBuilder> headerLineToks = msg.TokenDataMap[MessageState.HeaderLine];
             for (int i = 0; i < headerLineToks.Count; i += 2) {
                 string tok = headerLineToks[i].ToString();
-                headersStream.Write(Encoding.UTF8.GetBytes(tok), 0, tok.Length);
+                headersStream.Write(latin1.GetBytes(tok), 0, tok.Length);
                 headersStream.WriteByte((byte)':');
                 tok = headerLineToks[i + 1].ToString();
-                headersStream.Write(Encoding.UTF8.GetBytes(tok), 0, tok.Length);
+                headersStream.Write(latin1.GetBytes(tok), 0, tok.Length);
                 headersStream.WriteByte(0x0D);
                 headersStream.WriteByte(0xA);
             }
