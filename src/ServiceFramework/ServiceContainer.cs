@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Reflection;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
@@ -211,7 +212,7 @@ namespace Welrano.Net.ServiceFramework
 					// A non-zero version selects a working directory. For example, 2.0 gives
 					// "Net.2" on Windows and "Net_2" elsewhere, because double.ToString drops the
 					// trailing zero.
-					_proc.StartInfo.WorkingDirectory = "Net." + dotNetVersion.ToString();
+					_proc.StartInfo.WorkingDirectory = "Net." + dotNetVersion.ToString(CultureInfo.InvariantCulture);
 					_proc.StartInfo.FileName = "Welrano.Net.ServiceContainer.OutProcess.exe";
 				}
 				_proc.StartInfo.Arguments = targetObjUri;
@@ -225,7 +226,7 @@ namespace Welrano.Net.ServiceFramework
 				}
 				else
 				{
-					_proc.StartInfo.WorkingDirectory = "Net_" + dotNetVersion.ToString().Replace(".", "_");
+					_proc.StartInfo.WorkingDirectory = "Net_" + dotNetVersion.ToString(CultureInfo.InvariantCulture).Replace(".", "_");
 					_proc.StartInfo.FileName = "mono";
 				}
 				_proc.StartInfo.Arguments = "Welrano.Net.ServiceContainer.OutProcess.exe \"" + _name + "\"";

@@ -32,7 +32,7 @@ namespace Welrano.Net.ServiceFramework
             {
                 XmlNode config = ConfigurationManager.GetSection("welrano.net.serviceRegistry") as XmlNode;
 
-                XmlNode factory = config.SelectSingleNode("typeFactory/class");
+                XmlNode factory = (config != null) ? config.SelectSingleNode("typeFactory/class") : null;
                 if (factory != null)
                 {
                     string assemblyName;

@@ -93,9 +93,6 @@ namespace Welrano.Net.ServiceFramework {
                 typeNode.AppendChild(assemblyNode);
                 
                 tempNode.AppendChild(typeNode);
-                // The node is attached before the file write, so if the write throws, the
-                // in-memory document keeps the entry but the file on disk is not saved.
-                serviceContainerTypeNode.AppendChild(tempNode);
 
                 // Assembly holds the file content as Base64, and FromBase64String throws
                 // FormatException on bad input. AssemblyPath is relative to the entry assembly's
@@ -143,6 +140,10 @@ namespace Welrano.Net.ServiceFramework {
 
                 }
 
+                // The node is attached only after the file write, so an entry whose assembly
+                // fails stays out of the document.
+                serviceContainerTypeNode.AppendChild(tempNode);
+
                 // save the xml
                 _serviceRegistryXml.Save(_dataSource);
             }
@@ -187,9 +188,8 @@ namespace Welrano.Net.ServiceFramework {
                 // Check if node with new given name exists
                 tempNode = _serviceRegistryXml.DocumentElement.SelectSingleNode("welrano.net.serviceContainerType/serviceContainerType[@name=\"" + 
                     svcCntrTypeInfo.Name + "\"]");
-                // Fails even when the new name equals the old one, because the old entry itself
-                // matches. Keeping the same name therefore throws.
-                if(tempNode != null) {
+                // The entry itself matches when it keeps its name, which is allowed.
+                if(tempNode != null && svcCntrTypeInfo.Name != svcCntrTypeName) {
                     throw new ApplicationException(
                         String.Format("ServiceContainerType exists with the given new name [{0}]", svcCntrTypeInfo.Name));
                 }
@@ -202,20 +202,11 @@ namespace Welrano.Net.ServiceFramework {
                         String.Format("ServiceContainerType do not exists [{0}]", svcCntrTypeName));
                 }
 
-                // change the name of the service container type
-                tempNode.Attributes.GetNamedItem("name").Value = svcCntrTypeInfo.Name;                
-                
-                //change the type information
-                classNode = tempNode.SelectSingleNode("type/class");
-                // Assumes the entry has a type/class child; if it does not, this throws
-                // NullReferenceException.
-                classNode.InnerText = svcCntrTypeInfo.Class;
-
-                // change the assembly path
+                // The assembly file goes to the stored path unless a new one is given.
                 assemblyNode = tempNode.SelectSingleNode("type/assembly");
-                if(svcCntrTypeInfo.AssemblyPath != null && 
-                    svcCntrTypeInfo.AssemblyPath.Length > 0) {
-                    assemblyNode.InnerText = svcCntrTypeInfo.AssemblyPath;
+                string assemblyPath = svcCntrTypeInfo.AssemblyPath;
+                if((assemblyPath == null || assemblyPath.Length <= 0) && assemblyNode != null) {
+                    assemblyPath = assemblyNode.InnerText;
                 }
                 
                 if(svcCntrTypeInfo.Assembly != null && svcCntrTypeInfo.Assembly.Length > 0) {
@@ -227,11 +218,11 @@ namespace Welrano.Net.ServiceFramework {
                         Environment.OSVersion.Platform == PlatformID.Win32Windows ||
                         Environment.OSVersion.Platform == PlatformID.WinCE) {
                         path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\" +
-                            svcCntrTypeInfo.AssemblyPath;
+                            assemblyPath;
                     } 
                     else {
                         path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "/" +
-                            svcCntrTypeInfo.AssemblyPath;
+                            assemblyPath;
                     }
 
                     // The same folder check is used for both create and delete, so every file
@@ -252,6 +243,22 @@ namespace Welrano.Net.ServiceFramework {
                     fs.Write(bytes, 0, bytes.Length);
                     fs.Close();
 
+                }
+
+                // The entry changes only after the file write, so a failed one leaves it as it was.
+                // change the name of the service container type
+                tempNode.Attributes.GetNamedItem("name").Value = svcCntrTypeInfo.Name;                
+                
+                //change the type information
+                classNode = tempNode.SelectSingleNode("type/class");
+                // Assumes the entry has a type/class child; if it does not, this throws
+                // NullReferenceException.
+                classNode.InnerText = svcCntrTypeInfo.Class;
+
+                // change the assembly path
+                if(svcCntrTypeInfo.AssemblyPath != null && 
+                    svcCntrTypeInfo.AssemblyPath.Length > 0) {
+                    assemblyNode.InnerText = svcCntrTypeInfo.AssemblyPath;
                 }
 
                 // save the xml
@@ -514,10 +521,8 @@ namespace Welrano.Net.ServiceFramework {
                 newDoc.LoadXml(svcCntrInfo.InitData);
 
                  XmlNode initDataNode;
-                // Copies the root element's name and inner XML into this document; attributes on
-                // the root element are not carried over.
-                initDataNode = _serviceRegistryXml.CreateElement(newDoc.DocumentElement.Name);
-                initDataNode.InnerXml = newDoc.DocumentElement.InnerXml;
+                // Copies the root element, with its attributes, into this document.
+                initDataNode = _serviceRegistryXml.ImportNode(newDoc.DocumentElement, true);
                 tempNode.AppendChild(initDataNode);
                 
                 serviceContainerNode.AppendChild(tempNode);
@@ -570,9 +575,10 @@ namespace Welrano.Net.ServiceFramework {
                 }
                 
                 // Check if node with new given name exists
-                tempNode = _serviceRegistryXml.DocumentElement.SelectSingleNode("welrano.net.serviceContainerType/serviceContainer[@name=\"" + 
+                tempNode = _serviceRegistryXml.DocumentElement.SelectSingleNode("welrano.net.serviceContainer/serviceContainer[@name=\"" + 
                     svcCntrInfo.Name + "\"]");
-                if(tempNode != null) {
+                // The entry itself matches when it keeps its name, which is allowed.
+                if(tempNode != null && svcCntrInfo.Name != svcCntrName) {
                     throw new ApplicationException(
                         String.Format("ServiceContainer exists with the given new name [{0}]", svcCntrInfo.Name));
                 }
@@ -585,6 +591,10 @@ namespace Welrano.Net.ServiceFramework {
                         String.Format("ServiceContainer do not exists [{0}]", svcCntrName));
                 }
                 
+                // The init data is parsed first, so malformed init data leaves the entry as it was.
+                XmlDocument newDoc = new XmlDocument();
+                newDoc.LoadXml(svcCntrInfo.InitData);
+
                 // change the name of the service container
                 tempNode.Attributes.GetNamedItem("name").Value = svcCntrInfo.Name;                
                 tempNode.Attributes.GetNamedItem("type").Value = svcCntrInfo.Type;                
@@ -599,12 +609,8 @@ namespace Welrano.Net.ServiceFramework {
                     childNode = tempNode.FirstChild;
                 }
 
-                XmlDocument newDoc = new XmlDocument();
-                newDoc.LoadXml(svcCntrInfo.InitData);
-
                  XmlNode initDataNode;
-                initDataNode = _serviceRegistryXml.CreateElement(newDoc.DocumentElement.Name);
-                initDataNode.InnerXml = newDoc.DocumentElement.InnerXml;
+                initDataNode = _serviceRegistryXml.ImportNode(newDoc.DocumentElement, true);
                 tempNode.AppendChild(initDataNode);
 
                 // save the xml

@@ -204,12 +204,18 @@ namespace Welrano.Net.ServiceFramework
 
 				//Step 5. Process All the types which Implement the Service Interface
 				Type serviceMethodType = null;
-				// The method attribute is looked up only in the service assembly, not in its
-				// references.
+				// The method attribute is looked up in the service assembly, then in its
+				// references, as the interface attribute is.
 				if (_serviceMethodAttributeTypeName != null)
 				{
 					serviceMethodType = serviceAssembly.GetType(
 						_serviceMethodAttributeTypeName);
+					foreach (AssemblyName asmName in serviceAssembly.GetReferencedAssemblies())
+					{
+						if (serviceMethodType != null)
+							break;
+						serviceMethodType = Assembly.Load(asmName).GetType(_serviceMethodAttributeTypeName);
+					}
 				}
 				if (_soapFormattingAttributeTypeName != null)
 				{

@@ -138,10 +138,11 @@ namespace Welrano.Net.ServiceFramework
 							GenerateTypeSchema(pInfo.ParameterType, pInfo.Name, sequenceElement, schemaElement);
 						}
 					}
-					// This line also runs for a void method that has out parameters. With void,
-					// GenerateTypeSchema emits nothing, because void is neither primitive, array
-					// nor serializable.
-					GenerateTypeSchema(mInfo.ReturnType, mInfo.Name + "Result", sequenceElement, schemaElement);
+					// A void method that has out parameters gets no Result element.
+					if (mInfo.ReturnType != typeof(void))
+					{
+						GenerateTypeSchema(mInfo.ReturnType, mInfo.Name + "Result", sequenceElement, schemaElement);
+					}
 
 					schemaElement.AppendChild(OutputElement);
 				}
@@ -487,9 +488,9 @@ namespace Welrano.Net.ServiceFramework
 			string sCurrentTypes = "tns";
 			string typeName = null;
 
-			// Primitives are matched by short type name. A primitive that is not listed, such as
-			// char, leaves typeName null and emits no element.
-			if (objectType.IsPrimitive)
+			// Primitives, and decimal, are matched by short type name. A primitive that is not
+			// listed, such as char, leaves typeName null and emits no element.
+			if (objectType.IsPrimitive || objectType == typeof(decimal))
 			{
 				if (objectType.Name.Equals(typeof(bool).Name))
 				{
@@ -626,11 +627,13 @@ namespace Welrano.Net.ServiceFramework
 						{
 							isSerializable = true;
 
-							// The element type is registered before the ArrayOf type is built. The
-							// ArrayOf type then refers to it with tns: when it is a custom type,
-							// and with s: for string.
+							// The element type is registered before the ArrayOf type is built, and
+							// before its fields, so a field of its own type finds it. The ArrayOf
+							// type then refers to it with tns: when it is a custom type, and with
+							// s: for string.
 							if (!_commonTypes.Contains(typeName))
 							{
+								_commonTypes.Add(typeName);
 								XmlElement complexTypeColumn = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
 								complexTypeColumn.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = typeName;
 								xnXmlSchema.AppendChild(complexTypeColumn);
@@ -647,7 +650,6 @@ namespace Welrano.Net.ServiceFramework
 								}
 								
 								complexTypeColumn.AppendChild(sequenceElement);
-								_commonTypes.Add(typeName);
 							}
 						}
 					}
@@ -700,6 +702,8 @@ namespace Welrano.Net.ServiceFramework
 					}
 					else if (!_commonTypes.Contains(objectType.Name))
 					{
+						// Registered before its members, so a member of its own type finds it.
+						_commonTypes.Add(objectType.Name);
 						XmlElement complexTypeColumn = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
 						complexTypeColumn.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = typeName;
 						xnXmlSchema.AppendChild(complexTypeColumn);
@@ -720,7 +724,6 @@ namespace Welrano.Net.ServiceFramework
 						}
 						
 						complexTypeColumn.AppendChild(sequenceElement);
-						_commonTypes.Add(objectType.Name);
 					}
 					
 					XmlElement xmlElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);

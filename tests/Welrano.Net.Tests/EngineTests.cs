@@ -1,7 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 using Welrano.Net.ServiceFramework;
@@ -116,6 +118,50 @@ namespace Welrano.Net.Tests
             Assert.Contains("wsdl:operation name=\"Accumulate\"", wsdl);
             Assert.Contains("wsdl:operation name=\"Divide\"", wsdl);
             Assert.Contains("SIDHeader", wsdl);
+        }
+
+        [Fact]
+        public void WsdlDescribesDecimalsAndTypesHoldingThemselvesAndKeepsToMarkedMethods()
+        {
+            ServiceDescription sd = new WelranoNetWSDLGenerator().GenerateServiceDescriptions(typeof(TreeNode).Assembly.Location).Single(d => d.ServiceInterfaceTypeName == typeof(ITreeService).FullName);
+            string wsdl = new StreamReader(sd.ServiceDescriptionStream).ReadToEnd();
+
+            Assert.Contains("<s:element name=\"TotalResult\" type=\"s:decimal\" />", wsdl);
+            Assert.Contains("<s:element name=\"Value\" type=\"s:decimal\" />", wsdl);
+            Assert.Single(Regex.Matches(wsdl, "<s:complexType name=\"TreeNode\">").Cast<Match>());
+            Assert.Single(Regex.Matches(wsdl, "<s:complexType name=\"Folder\">").Cast<Match>());
+
+            // The method attribute is found in a referenced assembly; no method of the example
+            // carries it, so none is published.
+            WelranoNetWSDLGenerator marked = new WelranoNetWSDLGenerator();
+            marked.ServiceMethodAttributeTypeName = typeof(System.ObsoleteAttribute).FullName;
+            Exception none = Assert.ThrowsAny<Exception>(() => marked.GenerateServiceDescriptions("Example.exe"));
+            Assert.Contains("No service interface methods found", none.Message);
+        }
+
+        [Fact]
+        public void RegistryKeepsNamesUniqueAndItsEntriesAsTheyWereWhenAChangeFails()
+        {
+            string file = Path.Combine(TestHost.WorkFolder, "RegistryRules.xml");
+            File.WriteAllText(file, "<registry><welrano.net.serviceContainerType /><welrano.net.serviceContainer>" +
+                "<serviceContainer name=\"A\" type=\"T\" active=\"True\"><initData /></serviceContainer>" +
+                "<serviceContainer name=\"B\" type=\"T\" active=\"True\"><initData /></serviceContainer>" +
+                "</welrano.net.serviceContainer></registry>");
+            UserServiceRegistry registry = new UserServiceRegistry(file);
+
+            // A type whose assembly is not Base64 is not kept, so it can be created again.
+            ServiceContainerTypeInformation type = new ServiceContainerTypeInformation { Name = "T", Class = "C", Assembly = "not base64" };
+            Assert.Throws<FormatException>(() => registry.CreateServiceContainerTypeInformation(type));
+            type.Assembly = null;
+            registry.CreateServiceContainerTypeInformation(type);
+
+            // A type keeps its name while its class changes; a failed rename changes nothing.
+            registry.ModifyServiceContainerTypeInformation("T", new ServiceContainerTypeInformation { Name = "T", Class = "D" });
+            Assert.Throws<FormatException>(() => registry.ModifyServiceContainerTypeInformation("T", new ServiceContainerTypeInformation { Name = "U", Class = "E", Assembly = "not base64" }));
+            Assert.Equal("D", registry.GetServiceContainerTypeInformation("T").Class);
+
+            // A container takes no name that another one has.
+            Assert.Throws<ApplicationException>(() => registry.ModifyServiceContainerInformation("A", new ServiceContainerInformation { Name = "B", Type = "T", InitData = "<initData />" }));
         }
 
         [Fact]

@@ -1,8 +1,12 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Xml;
 
 using Welrano.Net.Control;
 using Welrano.Net.ServiceFramework;
+using Welrano.Net.ServiceFramework.ServiceContainerTypes;
 using Xunit;
 
 namespace Welrano.Net.Tests
@@ -66,11 +70,37 @@ namespace Welrano.Net.Tests
 
                 string divide = raw.Call(Calculator, null, "<Divide xmlns=\"http://tempuri.org/\"><a>9</a><b>0</b></Divide>");
                 Assert.Contains("<soap:Fault><faultcode>soap:Server</faultcode><faultstring>Attempted to divide by zero.</faultstring></soap:Fault>", divide);
+
+                // A second container in the same child process gets its answers too.
+                string touch = raw.Call("/TestsOutProcess/Welrano.Net.Tests.TestService/Welrano.Net.Tests.ITestService", null, "<Touch xmlns=\"http://tempuri.org/\"><type>SecondContainerObject</type></Touch>");
+                Assert.Contains("<TouchResponse", touch);
             }
             CloseConnection(raw);
 
             ServiceContainerFactory.Instance.CloseAllServiceContainers();
             Assert.True(TestHost.WaitFor(() => !ChildRuns(), 15));
+        }
+
+        [Fact]
+        public void ChildOfARuntimeVersionStartsInItsFolderWhateverTheHostsCulture()
+        {
+            string folder = Path.Combine(TestHost.WorkFolder, "Net_2_5");
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(TestHost.WorkFolder))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+            }
+            XmlDocument initData = new XmlDocument();
+            initData.LoadXml("<initData><processName>versioned" + TestHost.ProcessName + "</processName><dotNetVersion>2.5</dotNetVersion></initData>");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            OutProcessServiceContainer container = new OutProcessServiceContainer();
+
+            System.Exception failure = Record.Exception(() => container.Initialize("Versioned", initData.DocumentElement));
+            Thread.CurrentThread.CurrentCulture = culture;
+
+            Assert.Null(failure);
+            container.Close();
         }
 
         [Fact]

@@ -38,6 +38,31 @@ namespace Welrano.Net.Tests
     }
 
     /// <summary>
+    /// A type that holds its own type, for the WSDL tests.
+    /// </summary>
+    [System.Serializable]
+    public class TreeNode
+    {
+        public decimal Value;
+        public TreeNode Parent;
+    }
+
+    /// <summary>
+    /// A type that holds an array of its own type, for the WSDL tests.
+    /// </summary>
+    [System.Serializable]
+    public class Folder
+    {
+        public Folder[] Subfolders;
+    }
+
+    [ServiceInterface]
+    public interface ITreeService
+    {
+        decimal Total(TreeNode node, Folder[] folders);
+    }
+
+    /// <summary>
     /// Records what the control center tells it, one line an event.
     /// </summary>
     public class RecordingListener : IControlCenterServiceNotification

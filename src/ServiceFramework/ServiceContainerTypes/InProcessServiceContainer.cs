@@ -47,10 +47,10 @@ namespace Welrano.Net.ServiceFramework.ServiceContainerTypes
 			if (assemblyNode != null)
 			{
 				string assemblyPath = assemblyNode.InnerText;
-				if (assemblyPath != null)
+				if (assemblyPath != null && assemblyPath.Length > 0)
 				{
 					// The assembly comes from the path text of the assembly element. A missing
-					// element throws ApplicationException.
+					// or empty element throws ApplicationException.
 					_assembly = Assembly.LoadFrom(assemblyPath);
 				}
 				else

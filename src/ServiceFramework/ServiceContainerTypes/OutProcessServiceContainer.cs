@@ -74,14 +74,11 @@ namespace Welrano.Net.ServiceFramework.ServiceContainerTypes
                                 string version = processNameNode.InnerText;
                                 if (version != null)
                                 {
-                                    dotNetVersion = Convert.ToDouble(version);
+                                    dotNetVersion = Convert.ToDouble(version, System.Globalization.CultureInfo.InvariantCulture);
                                 }
                             }
 
                             _procMgr = new IPCProcessManager(processName, dotNetVersion);
-
-                            _procMgr.AssociatedDataChannel._commChannel.AddCommunicationChannelCallback(this, MessageFormatType.Request);
-                            _procMgr.AssociatedDataChannel._commChannel.AddCommunicationChannelCallback(this, MessageFormatType.Response);
 
                             _processManagerTable[processName] = _procMgr;
                         }
@@ -89,6 +86,10 @@ namespace Welrano.Net.ServiceFramework.ServiceContainerTypes
                         {
                             _procMgr.AddRef();
                         }
+
+                        // every container of the process hears its messages
+                        _procMgr.AssociatedDataChannel._commChannel.AddCommunicationChannelCallback(this, MessageFormatType.Request);
+                        _procMgr.AssociatedDataChannel._commChannel.AddCommunicationChannelCallback(this, MessageFormatType.Response);
                     }
                     else
                     {
@@ -173,6 +174,9 @@ namespace Welrano.Net.ServiceFramework.ServiceContainerTypes
         public void Close()
         {
             CloseAllServices();
+
+            _procMgr.AssociatedDataChannel._commChannel.RemoveCommunicationChannelCallback(this, MessageFormatType.Request);
+            _procMgr.AssociatedDataChannel._commChannel.RemoveCommunicationChannelCallback(this, MessageFormatType.Response);
 
             if (_procMgr.Release() == 0)
             {
