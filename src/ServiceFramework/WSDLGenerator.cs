@@ -210,11 +210,14 @@ namespace Welrano.Net.ServiceFramework
 				{
 					serviceMethodType = serviceAssembly.GetType(
 						_serviceMethodAttributeTypeName);
-					foreach (AssemblyName asmName in serviceAssembly.GetReferencedAssemblies())
+					if (serviceMethodType == null)
 					{
-						if (serviceMethodType != null)
-							break;
-						serviceMethodType = Assembly.Load(asmName).GetType(_serviceMethodAttributeTypeName);
+						foreach (AssemblyName asmName in serviceAssembly.GetReferencedAssemblies())
+						{
+							serviceMethodType = Assembly.Load(asmName).GetType(_serviceMethodAttributeTypeName);
+							if (serviceMethodType != null)
+								break;
+						}
 					}
 				}
 				if (_soapFormattingAttributeTypeName != null)
