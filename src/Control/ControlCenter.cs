@@ -476,7 +476,7 @@ namespace Welrano.Net.Control
 							DateTime.Now.Ticks;
 						
 						// determine if send noup now or later
-						bool due = ((now - cc.LastUpdateTime)/10000) 
+						bool due = ((now - cc.LastUpdateTime)/TimeSpan.TicksPerMillisecond) 
 							>= cc.NotificationInterval;
 
 						// A change that makes a queued batch due is merged into it

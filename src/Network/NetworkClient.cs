@@ -205,7 +205,7 @@ namespace Welrano.Net.Network
             }
             catch (SocketException se1)
             {
-                if (se1.ErrorCode == 10035)
+                if (se1.SocketErrorCode == SocketError.WouldBlock)
                     errorCode = CommunicationChannelErrorCode.WouldBlock;
                 else
                     errorCode = CommunicationChannelErrorCode.Error;
@@ -245,7 +245,7 @@ namespace Welrano.Net.Network
             }
             catch (SocketException se1)
             {
-                if (se1.ErrorCode == 10035)
+                if (se1.SocketErrorCode == SocketError.WouldBlock)
                     errorCode = CommunicationChannelErrorCode.WouldBlock;
                 else
                     errorCode = CommunicationChannelErrorCode.Error;

@@ -187,9 +187,8 @@ namespace Welrano.Net.Network
             }
             catch (SocketException se1)
             {
-                // 10035 is the Winsock WSAEWOULDBLOCK code, returned when a non-blocking socket
-                // has no data or buffer space.
-                if (se1.ErrorCode == 10035)
+                // WouldBlock is returned when a non-blocking socket has no data or buffer space.
+                if (se1.SocketErrorCode == SocketError.WouldBlock)
                     errorCode = CommunicationChannelErrorCode.WouldBlock;
                 else
                     errorCode = CommunicationChannelErrorCode.Error;
@@ -222,7 +221,7 @@ namespace Welrano.Net.Network
             }
             catch (SocketException se1)
             {
-                if (se1.ErrorCode == 10035)
+                if (se1.SocketErrorCode == SocketError.WouldBlock)
                     errorCode = CommunicationChannelErrorCode.WouldBlock;
                 else
                     errorCode = CommunicationChannelErrorCode.Error;

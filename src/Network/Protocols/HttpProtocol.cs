@@ -153,7 +153,7 @@ namespace Welrano.Net.Network.Protocols
 							continue;
 						}
 
-						if(((buffer[j] == this.GetTokenChar()) || (buffer[j] == 0x0D)) && (_tokenSeen == false))
+						if(((buffer[j] == this.GetTokenChar()) || (buffer[j] == (byte)CharCodes.CR)) && (_tokenSeen == false))
 						{
 							_tokenSeen			= true;
 							
@@ -166,9 +166,9 @@ namespace Welrano.Net.Network.Protocols
 							continue;
 						}
 					
-						if(buffer[j] == 0xA)
+						if(buffer[j] == (byte)CharCodes.LF)
 						{
-							if(_prevByte == 0x0D)
+							if(_prevByte == (byte)CharCodes.CR)
 							{
 								this.ProcessTokens();
 								_processedTokenCount = 0;
@@ -937,8 +937,8 @@ namespace Welrano.Net.Network.Protocols
                     headersStream.WriteByte((byte)' ');
                 }
             }
-            headersStream.WriteByte(0x0D);
-            headersStream.WriteByte(0xA);
+            headersStream.WriteByte((byte)CharCodes.CR);
+            headersStream.WriteByte((byte)CharCodes.LF);
 
             List<StringBuilder> headerLineToks = msg.TokenDataMap[MessageState.HeaderLine];
             for (int i = 0; i < headerLineToks.Count; i += 2) {
@@ -947,11 +947,11 @@ namespace Welrano.Net.Network.Protocols
                 headersStream.WriteByte((byte)':');
                 tok = headerLineToks[i + 1].ToString();
                 headersStream.Write(latin1.GetBytes(tok), 0, tok.Length);
-                headersStream.WriteByte(0x0D);
-                headersStream.WriteByte(0xA);
+                headersStream.WriteByte((byte)CharCodes.CR);
+                headersStream.WriteByte((byte)CharCodes.LF);
             }
-            headersStream.WriteByte(0x0D);
-            headersStream.WriteByte(0xA);
+            headersStream.WriteByte((byte)CharCodes.CR);
+            headersStream.WriteByte((byte)CharCodes.LF);
 
             byte[] completeBuffer = new byte[headersStream.Length + bodyStream.Length];
             headersStream.Seek(0, SeekOrigin.Begin);
