@@ -383,8 +383,8 @@ namespace Welrano.Net.Network
 			int startIndex, int bytesToRead, int waitMicroSec, 
 			int flags, ref int bytesRead, ref CommunicationChannelErrorCode errorCode)
 		{
-			bool retCode = (bool) false;
-			bool closed = (bool) false;
+			bool retCode = false;
+			bool closed = false;
 			// bytesRead is zeroed first so it reads 0 if the native call throws.
 			bytesRead = 0;
 			
@@ -452,8 +452,8 @@ namespace Welrano.Net.Network
 			int startIndex, int bytesToWrite, int waitMicroSec, int flags,
 			ref int bytesWritten, ref CommunicationChannelErrorCode errorCode)
 		{
-			bool retCode = (bool) false;
-			bool closed = (bool) false;
+			bool retCode = false;
+			bool closed = false;
 			// bytesWritten is zeroed first so it reads 0 if the native call throws.
 			bytesWritten = 0;
 			
@@ -518,12 +518,12 @@ namespace Welrano.Net.Network
 		/// </returns>
 		public bool Active(object commObject)
 		{
-			bool retCode = (bool) true;
+			bool retCode = true;
 			
 			// If we've already called close, the channel is no longer active.
 			if(_client == 0)
 			{
-				retCode = (bool) false;
+				retCode = false;
 			}
 
 			return retCode;

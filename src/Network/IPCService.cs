@@ -405,7 +405,7 @@ namespace Welrano.Net.Network
 				System.Threading.Monitor.Enter(this);
 				if (subObject == null)
 				{
-					subObject = (object) this;
+					subObject = this;
 				}
 				
 				Hashtable statusList = 
@@ -435,7 +435,7 @@ namespace Welrano.Net.Network
 				System.Threading.Monitor.Enter(this);
 				if (subObject == null)
 				{
-					subObject = (object) this;
+					subObject = this;
 				}
 				Hashtable statusList = 
 					_commStatusHandler[subObject] as Hashtable;
@@ -465,7 +465,7 @@ namespace Welrano.Net.Network
 				System.Threading.Monitor.Enter(this);
 				if (subObject == null)
 				{
-					subObject = (object) this;
+					subObject = this;
 				}
 				Hashtable statusList = 
 					_commStatusHandler[subObject] as Hashtable;
@@ -500,7 +500,7 @@ namespace Welrano.Net.Network
 				System.Threading.Monitor.Enter(this);
 				if (subObject == null)
 				{
-					subObject = (object) this;
+					subObject = this;
 				}
 				
 				Hashtable statusList = 

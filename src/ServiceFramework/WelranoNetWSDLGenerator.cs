@@ -83,7 +83,6 @@ namespace Welrano.Net.ServiceFramework
 				{
 					XmlElement inputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					inputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetInputTypeElementName(serviceType, mInfo);
-					ParameterInfo[] piArray = mInfo.GetParameters();
 
 					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
 					inputElement.AppendChild(corenTypeCollection);
@@ -107,7 +106,6 @@ namespace Welrano.Net.ServiceFramework
 					// "parameters" message part always resolves.
 					XmlElement inputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					inputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetInputTypeElementName(serviceType, mInfo);
-					ParameterInfo[] piArray = mInfo.GetParameters();
 					
 					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
 					inputElement.AppendChild(corenTypeCollection);
@@ -122,7 +120,6 @@ namespace Welrano.Net.ServiceFramework
 				{
 					XmlElement OutputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					OutputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetOutputTypeElementName(serviceType, mInfo);
-					ParameterInfo[] piArray = mInfo.GetParameters();
 					
 					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
 					OutputElement.AppendChild(corenTypeCollection);
@@ -150,7 +147,6 @@ namespace Welrano.Net.ServiceFramework
 				{
 					XmlElement OutputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					OutputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetOutputTypeElementName(serviceType, mInfo);
-					ParameterInfo[] piArray = mInfo.GetParameters();
 					
 					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
 					OutputElement.AppendChild(corenTypeCollection);

@@ -57,8 +57,6 @@ namespace Welrano.Net.Network.Protocols
 
                             string[] inTokens = requestResponseLine[1].ToString().Split('/');
 
-                            MessageStream stream = new MessageStream(msg);
-
                             string sid = GetSID(msg);
 
                             IServiceContainer svcContainer = ServiceContainerFactory.Instance.GetServiceContainer(inTokens[1], "Welrano.Net.ServiceContainer.InProcess");
@@ -83,8 +81,6 @@ namespace Welrano.Net.Network.Protocols
                                 svc.InstanceID
                                 );
 
-                            stream.Close();
-                            stream = null;
                             msg.UnInitialize();
                             msg = null;
 
@@ -189,8 +185,6 @@ namespace Welrano.Net.Network.Protocols
                     {
                         string[] inTokens = requestResponseLine[1].ToString().Split('/');
 
-                        MessageStream stream = new MessageStream(msg);
-
                         Console.WriteLine("Received oneway service request. URI: {0}", requestResponseLine[1].ToString());
 
                         IServiceContainer svcContainer = ServiceContainerFactory.Instance.GetServiceContainer(inTokens[1]);
@@ -210,8 +204,6 @@ namespace Welrano.Net.Network.Protocols
                             svc.InstanceID
                             );
 
-                        stream.Close();
-                        stream = null;
                         msg.UnInitialize();
                         msg = null;
                     }

@@ -137,13 +137,13 @@ namespace Welrano.Net.ServiceFramework.ServiceContainerTypes
 				{
 					service = new ServiceInstance(
 						_assembly.CreateInstance(serviceName), 
-						serviceInterfaceName, serviceName, (IServiceContainer)this, instanceID);
+						serviceInterfaceName, serviceName, this, instanceID);
 				}
 				else
 				{
 					service = new ServiceInstance(
 						_assembly.CreateInstance(serviceName), 
-						serviceInterfaceName, serviceName, (IServiceContainer)this);
+						serviceInterfaceName, serviceName, this);
 				}
 				serviceInstanceList[service.InstanceID] = service;
 			}
