@@ -13,7 +13,7 @@ namespace Welrano.Net.LoggingFramework
         /// Writer over the log file. It is null until Init opens the file, so Log must not be
         /// called before Init.
         /// </summary>
-        private StreamWriter _sr;
+        private StreamWriter _sw;
 
         #endregion
 
@@ -38,7 +38,7 @@ namespace Welrano.Net.LoggingFramework
         {
             // The message writes itself through the shared writer, which Init must already have
             // opened.
-            lm.WriteToStream(_sr);
+            lm.WriteToStream(_sw);
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Welrano.Net.LoggingFramework
             CloseFile();
             // The true argument opens in append mode: an existing log keeps its contents, and a
             // missing file is created.
-            _sr = new StreamWriter(fileName, true);
+            _sw = new StreamWriter(fileName, true);
         }
 
         /// <summary>
@@ -83,9 +83,9 @@ namespace Welrano.Net.LoggingFramework
         private void CloseFile()
         {
             // Close is skipped when no file was ever opened.
-            if (_sr != null)
+            if (_sw != null)
             {
-                _sr.Close();
+                _sw.Close();
             }
         }
 
@@ -94,7 +94,7 @@ namespace Welrano.Net.LoggingFramework
         /// </summary>
         private void CleanFile()
         {
-            _sr.BaseStream.SetLength(0);
+            _sw.BaseStream.SetLength(0);
         }
         #endregion
 

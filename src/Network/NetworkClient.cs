@@ -174,18 +174,18 @@ namespace Welrano.Net.Network
         public bool ReadData(object commObject, byte[] buffer, int startIndex, int bytesToRead, int waitMicroSec, int flags, ref int bytesRead, ref CommunicationChannelErrorCode errorCode)
         {
             bytesRead = 0;
-            Socket sendHalf = commObject as Socket;
+            Socket sk = commObject as Socket;
             SocketError se = SocketError.Success;
             bool readable = false;
             try
             {
                 if (_connected)
                 {
-                    readable = sendHalf.Poll(waitMicroSec, SelectMode.SelectRead);
+                    readable = sk.Poll(waitMicroSec, SelectMode.SelectRead);
                     // Checked again after Poll because Disconnect or Close may clear the flag
                     // while Poll waits.
                     if (_connected)
-                        bytesRead = sendHalf.Receive(buffer, startIndex, bytesToRead, SocketFlags.None, out se);
+                        bytesRead = sk.Receive(buffer, startIndex, bytesToRead, SocketFlags.None, out se);
                     else
                         errorCode = CommunicationChannelErrorCode.Error;
 
@@ -217,17 +217,17 @@ namespace Welrano.Net.Network
         public bool WriteData(object commObject, byte[] buffer, int startIndex, int bytesToWrite, int waitMicroSec, int flags, ref int bytesWritten, ref CommunicationChannelErrorCode errorCode)
         {
             bytesWritten = 0;
-            Socket sendHalf = commObject as Socket;
+            Socket sk = commObject as Socket;
             SocketError se = SocketError.Success;
             bool writeable = false;
             try
             {
                 if (_connected)
                 {
-                    writeable = sendHalf.Poll(waitMicroSec, SelectMode.SelectWrite);
+                    writeable = sk.Poll(waitMicroSec, SelectMode.SelectWrite);
 
                     if (_connected)
-                        bytesWritten = sendHalf.Send(buffer, startIndex, bytesToWrite, SocketFlags.None, out se);
+                        bytesWritten = sk.Send(buffer, startIndex, bytesToWrite, SocketFlags.None, out se);
                     else
                         errorCode = CommunicationChannelErrorCode.Error;
 

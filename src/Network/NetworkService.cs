@@ -165,15 +165,15 @@ namespace Welrano.Net.Network
             bool readable = false;
             bytesRead = 0;
 
-            Socket sendHalf = commObject as Socket;
+            Socket sk = commObject as Socket;
             SocketError se = SocketError.Success;
             try
             {
                 // The result of Poll is only returned to the caller; Receive is attempted either
                 // way, on a non-blocking socket.
-                readable = sendHalf.Poll(waitMicroSec, SelectMode.SelectRead);
+                readable = sk.Poll(waitMicroSec, SelectMode.SelectRead);
 
-                bytesRead = sendHalf.Receive(buffer, startIndex, bytesToRead, SocketFlags.None, out se);
+                bytesRead = sk.Receive(buffer, startIndex, bytesToRead, SocketFlags.None, out se);
                 // Zero bytes with Success means the peer closed the connection, so it is reported
                 // as Error. A socket error of the Receive itself is reported as such.
                 if (bytesRead == 0 && se == SocketError.Success)
@@ -201,13 +201,13 @@ namespace Welrano.Net.Network
         {
             bool writeable = false;
             bytesWritten = 0;
-            Socket sendHalf = commObject as Socket;
+            Socket sk = commObject as Socket;
             SocketError se = SocketError.Success;
 
             try
             {
-                writeable = sendHalf.Poll(waitMicroSec, SelectMode.SelectWrite);
-                bytesWritten = sendHalf.Send(buffer, startIndex, bytesToWrite, SocketFlags.None, out se);
+                writeable = sk.Poll(waitMicroSec, SelectMode.SelectWrite);
+                bytesWritten = sk.Send(buffer, startIndex, bytesToWrite, SocketFlags.None, out se);
 
                 // Zero bytes sent with no socket error is treated as a failed write.
                 if (bytesWritten == 0 && se == SocketError.Success)

@@ -84,10 +84,10 @@ namespace Welrano.Net.ServiceFramework
 					XmlElement inputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					inputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetInputTypeElementName(serviceType, mInfo);
 
-					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
-					inputElement.AppendChild(corenTypeCollection);
+					XmlElement complexTypeElement = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
+					inputElement.AppendChild(complexTypeElement);
 					XmlElement sequenceElement = xdWSDL.CreateElement("s:sequence", c_nsXmlSchema);
-					corenTypeCollection.AppendChild(sequenceElement);
+					complexTypeElement.AppendChild(sequenceElement);
 
 					ParameterInfo[] mParmsInfo = mInfo.GetParameters();
 					foreach(ParameterInfo pInfo in mParmsInfo)
@@ -107,8 +107,8 @@ namespace Welrano.Net.ServiceFramework
 					XmlElement inputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					inputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetInputTypeElementName(serviceType, mInfo);
 					
-					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
-					inputElement.AppendChild(corenTypeCollection);
+					XmlElement complexTypeElement = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
+					inputElement.AppendChild(complexTypeElement);
 					
 					schemaElement.AppendChild(inputElement);
 				}
@@ -121,11 +121,11 @@ namespace Welrano.Net.ServiceFramework
 					XmlElement OutputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					OutputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetOutputTypeElementName(serviceType, mInfo);
 					
-					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
-					OutputElement.AppendChild(corenTypeCollection);
+					XmlElement complexTypeElement = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
+					OutputElement.AppendChild(complexTypeElement);
 					
 					XmlElement sequenceElement = xdWSDL.CreateElement("s:sequence", c_nsXmlSchema);
-					corenTypeCollection.AppendChild(sequenceElement);
+					complexTypeElement.AppendChild(sequenceElement);
 					
 					ParameterInfo[] mParmsInfo = mInfo.GetParameters();
 					foreach(ParameterInfo pInfo in mParmsInfo)
@@ -148,8 +148,8 @@ namespace Welrano.Net.ServiceFramework
 					XmlElement OutputElement = xdWSDL.CreateElement("s:element", c_nsXmlSchema);
 					OutputElement.Attributes.Append(xdWSDL.CreateAttribute("name")).Value = GetOutputTypeElementName(serviceType, mInfo);
 					
-					XmlElement corenTypeCollection = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
-					OutputElement.AppendChild(corenTypeCollection);
+					XmlElement complexTypeElement = xdWSDL.CreateElement("s:complexType", c_nsXmlSchema);
+					OutputElement.AppendChild(complexTypeElement);
 					
 					schemaElement.AppendChild(OutputElement);
 				}

@@ -28,7 +28,7 @@ namespace Welrano.Net.DataStructures.LockFree
         /// Counts how many times the object has been freed. It wraps back to 0 on reaching
         /// Int64.MaxValue instead of overflowing.
         /// </summary>
-        internal long _val;
+        internal long _freeCount;
         
         /// <summary>
         /// Constructor for PoolableObject
@@ -56,9 +56,9 @@ namespace Welrano.Net.DataStructures.LockFree
             LinkedObject = null;
             // Example: at Int64.MaxValue - 1 the increment gives Int64.MaxValue, which is reset to
             // 0.
-            if (((_val += 1) == Int64.MaxValue))
+            if (((_freeCount += 1) == Int64.MaxValue))
             {
-                _val = 0;
+                _freeCount = 0;
             }
         }
     }

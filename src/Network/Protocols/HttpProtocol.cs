@@ -376,15 +376,15 @@ namespace Welrano.Net.Network.Protocols
 
 							_co.SetProperty("RequestMessages", count, true);
 
-							string[] temp			= sbHeadersFirstLine[1].ToString().Split('/');
+							string[] inTokens		= sbHeadersFirstLine[1].ToString().Split('/');
 
 							string sid				= GetSID(msg);
 
-							IServiceContainer serviceContainer	= ServiceContainerFactory.Instance.GetServiceContainer(temp[1]);
+							IServiceContainer serviceContainer	= ServiceContainerFactory.Instance.GetServiceContainer(inTokens[1]);
 
 							_svcContainerName		= serviceContainer.Name;
 							
-							IServiceInstance svc	= serviceContainer.GetService(temp[2], temp[3], sid, false);
+							IServiceInstance svc	= serviceContainer.GetService(inTokens[2], inTokens[3], sid, false);
 
 							_svcName				= svc.ServiceName;
 
@@ -860,7 +860,7 @@ namespace Welrano.Net.Network.Protocols
 			sb.Append("</soap:Body></soap:Envelope>");
 
 
-			MemoryStream xmlStream		= new MemoryStream(ASCIIEncoding.UTF8.GetBytes(sb.ToString()));
+			MemoryStream xmlStream		= new MemoryStream(Encoding.UTF8.GetBytes(sb.ToString()));
 			
 			sb.Length					= 0;
 	
